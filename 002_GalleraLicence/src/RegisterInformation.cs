@@ -8,7 +8,8 @@ namespace Gallera.Licence
     {
         V1UserInfo = 0,
         V2RegisterInformation,
-        V3Xml
+        V3Xml,
+        Hex
     }
 
     public static class GxProducts

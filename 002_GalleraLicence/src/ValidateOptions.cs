@@ -12,5 +12,10 @@ namespace Gallera.Licence
         /// A flag value; NoThrow is zero, so it is the default.
         /// </summary>
         ThrowInvalid = 0x1,
+
+        /// <summary>
+        /// 以入口程序集中提供者的公钥验证注册信息签名
+        /// </summary>
+        EntryProviderPublicKey = 0x2,
     }
 }

@@ -67,11 +67,6 @@ namespace LocalWebSocketService
 
 
     }
-    internal class GetSealInfoInput
-    {
-        public string SealBase64 { get; set; }
-    }
-
     class ProductsHandler : WebSocketBehavior
     {
         protected override void OnMessage(MessageEventArgs e)

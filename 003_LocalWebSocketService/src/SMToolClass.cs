@@ -22,6 +22,7 @@ using Org.BouncyCastle.Utilities.IO;
 using Org.BouncyCastle.Security;
 using Math = System.Math;
 using ECPoint = Org.BouncyCastle.Math.EC.ECPoint;
+using ECCurve = Org.BouncyCastle.Math.EC.ECCurve;
 
 namespace LocalWebSocketService
 {

@@ -1,4 +1,3 @@
-using LocalWebSocketService.Helper;
 using Newtonsoft.Json;
 using NLog;
 using System;
@@ -8,7 +7,7 @@ using WebSocketSharp.Server;
 
 namespace LocalWebSocketService {
     class SignDataExHandler : WebSocketBehavior {
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static NLog.Logger logger = LogManager.GetCurrentClassLogger();
 
         protected override void OnMessage(MessageEventArgs e) {
             if (string.IsNullOrEmpty(e.Data)) {

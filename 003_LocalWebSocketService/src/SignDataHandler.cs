@@ -1,4 +1,3 @@
-using LocalWebSocketService.Helper;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
