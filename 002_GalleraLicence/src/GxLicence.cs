@@ -69,7 +69,10 @@ namespace Gallera.Licence
             return IsValid && Array.IndexOf(_products, productId) >= 0;
         }
 
-        private static RSA EntryProviderPublicKey()
+        /// <summary>
+        /// 入口程序集中的提供者公钥，没有时为 null。
+        /// </summary>
+        public static RSA EntryProviderPublicKey()
         {
             var stream = Assembly.GetEntryAssembly()?.GetManifestResourceStream(ProviderPublicKeyResource);
             if (stream == null) return null;

@@ -139,12 +139,12 @@ namespace SynoVel
             catch (ArgumentException e)
             {
                 _lastErrorDetail = e.Message;
-                return _lastError = Error.InvalidPath;
+                return _lastError = Error.FileNameNotValid;
             }
             catch (PathTooLongException pe)
             {
                 _lastErrorDetail = pe.Message;
-                return _lastError = Error.FilePathTooLong;
+                return _lastError = Error.FileNameTooLong;
             }
             catch (DirectoryNotFoundException de)
             {
@@ -164,22 +164,22 @@ namespace SynoVel
             catch (UnauthorizedAccessException ue)
             {
                 _lastErrorDetail = ue.Message;
-                return _lastError = Error.AccessDenied;
+                return _lastError = Error.UnauthorizedAccess;
             }
             catch (NotSupportedException ne)
             {
                 _lastErrorDetail = ne.Message;
-                return _lastError = Error.UnsupportedPath;
+                return _lastError = Error.PathNotValid;
             }
             catch (System.Security.SecurityException se)
             {
                 _lastErrorDetail = se.Message;
-                return _lastError = Error.NoPermission;
+                return _lastError = Error.SecurityError;
             }
             catch (Exception ex)
             {
                 _lastErrorDetail = ex.Message;
-                return _lastError = Error.FileOpenUnknown;
+                return _lastError = Error.Unknown;
             }
             return _lastError = Error.Ok;
         }
@@ -691,7 +691,7 @@ namespace SynoVel
                     new X509Certificate2(signature.CertificateRawBytes), _signatureProvider.Certificate))
             {
                 _lastErrorDetail = "非原签章UKEY";
-                return _lastError = Error.NotOriginalUKey;
+                return _lastError = Error.NotOriginalUkey;
             }
 
             var x509Cert = Gx.Utility.CertificateUtility.FindCertificate(_signatureProvider.Certificate);
@@ -1037,7 +1037,7 @@ namespace SynoVel
         public Error VerifyTimestamp(ISignature signature)
         {
             // This only reads the stored validation state. No timestamp is re-checked here.
-            if (signature.Validation == SignatureValidation.Valid)
+            if (signature.Validation == SignatureState.Valid)
             {
                 return Error.Ok;
             }
@@ -1060,7 +1060,7 @@ namespace SynoVel
                     bool result;
                     if (bool.TryParse(str, out result))
                     {
-                        return result ? SignatureTransparentMode.Paste : SignatureTransparentMode.Overlay;
+                        return result ? SignatureTransparentMode.Underlay : SignatureTransparentMode.Overlay;
                     }
                     return SignatureTransparentMode.Overlay;
                 }
@@ -1096,7 +1096,7 @@ namespace SynoVel
         {
             foreach (var signatureP in _stack.Signatures)
             {
-                if (signatureP.Type == SignatureType.Normal && signatureP.Parent == null)
+                if (signatureP.Type == SignatureType.NormalSignature && signatureP.Parent == null)
                 {
                     return true;
                 }

@@ -34,7 +34,8 @@ namespace SynoVel
             switch (type)
             {
                 case "valrelor+soft":
-                    return new SoftCertificateProvider();
+                    var soft = new SoftCertificateProvider();
+                    return new SignatureProvider(soft, soft);
 
                 default:
                     var types = type.Split('+');

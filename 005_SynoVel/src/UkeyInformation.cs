@@ -49,17 +49,17 @@ namespace SynoVel
             catch (CaBitmapFetcher.CancelError)
             {
                 _lastErrorDetail = "用户取消操作";
-                return _lastError = Error.LoadCancelled;
+                return _lastError = Error.OperationCanceled;
             }
             catch (CaBitmapFetcher.ReadError ex)
             {
                 _lastErrorDetail = ex.Message;
-                return _lastError = Error.LoadBitmapError;
+                return _lastError = Error.GetBitmapError;
             }
             catch (Ukey.ReadError ex)
             {
                 _lastErrorDetail = ex.Message;
-                return _lastError = Error.ReadCertError;
+                return _lastError = Error.ReadUkeyError;
             }
             catch (Exception ex)
             {

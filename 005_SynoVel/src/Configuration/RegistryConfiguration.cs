@@ -40,7 +40,7 @@ namespace SynoVel.Configuration
                 return SetLastError(Error.Unknown, exception.Message);
             }
 
-            return SetLastError(Error.Ok, null);
+            return SetLastError(Error.Ok);
         }
 
         public override Error Save(string destination = null)
@@ -64,7 +64,7 @@ namespace SynoVel.Configuration
                 return SetLastError(Error.Unknown, exception.Message);
             }
 
-            return SetLastError(Error.Ok, null);
+            return SetLastError(Error.Ok);
         }
 
         private RegistryKey OpenRegistryKey()

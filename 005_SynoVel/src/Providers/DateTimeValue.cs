@@ -1,6 +1,5 @@
 using System;
 using SynoVel.Helper;
-using SynoVel.Native;
 
 namespace SynoVel.Providers
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Gallera.Licence;
 using SynoVel.Configuration;
-using SynoVel.Utility;
 
 namespace SynoVel.Providers
 {

@@ -14,7 +14,7 @@ namespace SynoVel.Providers
                 {
                     StampImage = new StampImage(ukey.ReadImageBytes());
                 }
-                return SetLastError(Error.Ok, null);
+                return SetLastError(Error.Ok);
             }
             catch (Ukey.ReadError ex)
             {

@@ -8,7 +8,6 @@ using Gallera.Licence;
 using Gx.Utility.Debug;
 using SynoVel.Configuration;
 using SynoVel.Providers;
-using SynoVel.Utility;
 using AxTsaActiveXver4Lib;
 
 namespace SynoVel.Tsa
