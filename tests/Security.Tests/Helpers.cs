@@ -80,19 +80,21 @@ namespace Security.Tests
     {
         public static void Answer(string text, DialogResult result = DialogResult.OK)
         {
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
+            System.Threading.Timer timer = null;
+            timer = new System.Threading.Timer(_ =>
             {
-                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
+                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
                 if (form == null) return;
-                timer.Stop();
-                var box = All(form).OfType<TextBox>().FirstOrDefault();
-                if (box != null && text != null) box.Text = text;
-                var button = All(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == result);
-                if (button != null) button.PerformClick();
-                else form.DialogResult = result;
-            };
-            timer.Start();
+                timer.Dispose();
+                form.BeginInvoke((Action)(() =>
+                {
+                    var box = All(form).OfType<TextBox>().FirstOrDefault();
+                    if (box != null && text != null) box.Text = text;
+                    var button = All(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == result);
+                    if (button != null) button.PerformClick();
+                    else form.DialogResult = result;
+                }));
+            }, null, 200, 100);
         }
 
         private static System.Collections.Generic.IEnumerable<Control> All(Control parent) =>
