@@ -402,6 +402,7 @@ namespace SynoVel
                 {
                     Utility.DumpStream(_content, stream, 0);
                 }
+                req.GetResponse().Close();
 
                 return SetLastError(Error.Ok, DefaultEmtpy);
             }
@@ -440,6 +441,7 @@ namespace SynoVel
                 {
                     Utility.DumpStream(_content, stream, 0);
                 }
+                req.GetResponse().Close();
 
                 return SetLastError(Error.Ok, DefaultEmtpy);
             }
