@@ -1050,7 +1050,7 @@ namespace SynoVel
         {
             get
             {
-                // An enum name or number is accepted first. Otherwise a boolean maps true to Paste
+                // An enum name or number is accepted first. Otherwise a boolean maps true to Underlay
                 // and false to Overlay, and anything else gives Overlay.
                 var str = Configuration.Query(TransparentModeConfigKey);
                 try

@@ -88,9 +88,10 @@ namespace Security.Tests
                 timer.Dispose();
                 form.BeginInvoke((Action)(() =>
                 {
-                    var box = All(form).OfType<TextBox>().FirstOrDefault();
+                    var box = All(form).FirstOrDefault(c => c is TextBox || c is ComboBox combo && combo.DropDownStyle != ComboBoxStyle.DropDownList);
                     if (box != null && text != null) box.Text = text;
-                    var button = All(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == result);
+                    var button = All(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == result)
+                                 ?? (result == DialogResult.OK ? form.AcceptButton : form.CancelButton);
                     if (button != null) button.PerformClick();
                     else form.DialogResult = result;
                 }));
