@@ -36,7 +36,7 @@ namespace hncaSignServer
         /// <summary>The handle of a seal for GetBmp, "" when the folder has no such seal.</summary>
         public string GetCurSeal(string sealId, string serialNumber)
         {
-            return Find(sealId) ?? string.Empty;
+            return Find(sealId) == null ? string.Empty : sealId;
         }
 
         public byte[] GetBmp(string curSeal)
