@@ -78,6 +78,9 @@ namespace Security.Tests
     /// <summary>Answers the next modal dialog of this process as a person would: types into its text box and presses a button.</summary>
     public static class Dialogs
     {
+        /// <summary>The caption of the last dialog answered.</summary>
+        public static string LastCaption;
+
         public static void Answer(string text, DialogResult result = DialogResult.OK)
         {
             System.Threading.Timer timer = null;
@@ -86,6 +89,7 @@ namespace Security.Tests
                 var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
                 if (form == null) return;
                 timer.Dispose();
+                LastCaption = form.Text;
                 form.BeginInvoke((Action)(() =>
                 {
                     var box = All(form).FirstOrDefault(c => c is TextBox || c is ComboBox combo && combo.DropDownStyle != ComboBoxStyle.DropDownList);

@@ -178,5 +178,15 @@ namespace Security.Tests
             other.Open(Pdf.Make("Other"), null, null);
             Assert.Equal(Error.FileModified, other.ImportCounterSignature(File.ReadAllBytes(file)));
         }
+
+        [Fact]
+        public void SignerRefusesWithoutALicencedKey()
+        {
+            Keys.Insert("rsa");
+            var signer = new Signer { SignatureProvider = new SignatureProviderFactory().CreateProvider("hnca+ukey") };
+            Assert.Equal(Error.ReadUkeyError, signer.SignatureProvider.LoadAll());
+            Assert.Throws<NullReferenceException>(() => signer.Sign(new byte[20], 1));
+            Assert.Equal(System.Security.Cryptography.SHA1.Create().ComputeHash(new byte[] { 1, 2 }), signer.ComputeHash(new byte[] { 1, 2 }));
+        }
     }
 }
