@@ -188,5 +188,23 @@ namespace Security.Tests
             Assert.Throws<NullReferenceException>(() => signer.Sign(new byte[20], 1));
             Assert.Equal(System.Security.Cryptography.SHA1.Create().ComputeHash(new byte[] { 1, 2 }), signer.ComputeHash(new byte[] { 1, 2 }));
         }
+
+        [Fact]
+        public void SignaturesAppendedAtTheTailAreParsed()
+        {
+            var key = Keys.Insert("rsa");
+            var doc = new PDFDoc(SignBehindTheCheck(Pdf.Make(), key));
+            var signature = PdfSignatureStack.FromPdfDoc(doc, out var content).Signatures.Single();
+            var pdf = new MemoryStream();
+            content.CopyTo(pdf);
+            var tail = signature.ToBytesWithLength();
+            Assert.Equal(tail.Length - PdfSignature.TailLength, PdfSignature.ParseTailBytes(tail.Skip(tail.Length - PdfSignature.TailLength).ToArray()));
+            Assert.Equal(0, PdfSignature.ParseTailBytes(new byte[PdfSignature.TailLength]));
+            var length = pdf.Length;
+            pdf.Write(tail, 0, tail.Length);
+            var stack = PdfSignatureStack.FromStream(pdf, out int contentLength);
+            Assert.Equal(length, contentLength);
+            Assert.Equal(signature.SignatureBytes, stack.Signatures.Single().SignatureBytes);
+        }
     }
 }

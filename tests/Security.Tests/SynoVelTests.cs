@@ -67,6 +67,10 @@ namespace Security.Tests
                 Assert.Equal(Error.Ok, bitmaps.Load(user));
                 Assert.Equal(seal, bitmaps.StampImage.Bytes);
             }
+            var soft = factory.CreateCeritificateProvider("soft");
+            Dialogs.Answer(null, DialogResult.Cancel);
+            Assert.Equal(Error.Ok, soft.Load());
+            Assert.Null(soft.Licence);
             var ukey = factory.CreateCeritificateProvider("ukey");
             Assert.Equal(Error.ReadUkeyError, ukey.Load());
             Assert.Equal("UKEY不包含该产品授权", ukey.LastErrorDetail);
