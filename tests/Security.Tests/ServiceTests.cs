@@ -24,6 +24,7 @@ namespace Security.Tests
     {
         public readonly string KeyDir = Path.Combine(Path.GetTempPath(), "security-tests-key-" + Guid.NewGuid().ToString("N"));
         private readonly Process _process;
+        private readonly string _binCopy;
 
         public Service() : this(null)
         {
@@ -36,7 +37,7 @@ namespace Security.Tests
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             if (settings != null)
             {
-                var copy = Path.Combine(Path.GetTempPath(), "security-tests-bin-" + Guid.NewGuid().ToString("N"));
+                var copy = _binCopy = Path.Combine(Path.GetTempPath(), "security-tests-bin-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(copy);
                 foreach (var file in Directory.GetFiles(bin)) System.IO.File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
                 var config = Path.Combine(copy, "LocalWebSocketService.exe.config");
@@ -98,7 +99,9 @@ namespace Security.Tests
         public void Dispose()
         {
             if (!_process.HasExited) _process.Kill();
+            _process.WaitForExit();
             Directory.Delete(KeyDir, true);
+            if (_binCopy != null) Directory.Delete(_binCopy, true);
         }
     }
 
