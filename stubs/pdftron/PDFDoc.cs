@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Pdf.Advanced;
@@ -17,14 +18,15 @@ namespace pdftron.PDF
     {
         private readonly PdfDocument _document;
 
+        // Opened read-only: PDFsharp's Modify mode stamps a new modification date into /Info and renumbers on every open.
         public PDFDoc(string path)
         {
-            _document = PdfReader.Open(path, PdfDocumentOpenMode.Modify);
+            _document = PdfReader.Open(path, PdfDocumentOpenMode.ReadOnly);
         }
 
         public PDFDoc(Stream stream)
         {
-            _document = PdfReader.Open(stream, PdfDocumentOpenMode.Modify);
+            _document = PdfReader.Open(stream, PdfDocumentOpenMode.ReadOnly);
         }
 
         public Obj GetRoot()
@@ -33,31 +35,29 @@ namespace pdftron.PDF
         }
 
         /// <summary>
-        /// Writes the objects the catalog reaches as they stand, with its cross-reference table, so the same document
-        /// always gives the same bytes (PDFsharp's own Save stamps new ids and dates each time).
+        /// Writes the objects the trailer's /Root and /Info reach, numbered 1..n in the order they are reached, with
+        /// their cross-reference table, so the same document always gives the same bytes however it was numbered when
+        /// read (PDFsharp's own Save stamps new ids and dates each time).
         /// </summary>
         public void Save(string path, SDFDoc.SaveOptions options)
         {
-            var root = _document.Internals.Catalog;
-            var objects = _document.Internals.GetClosure(root).OrderBy(PdfInternals.GetObjectNumber).ToList();
-            var offsets = new Dictionary<int, long>();
+            var trailer = (PdfDictionary)typeof(PdfDocument).GetProperty("Trailer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_document);
+            var info = trailer.Elements.GetReference("/Info")?.Value;
+            var objects = _document.Internals.GetClosure(_document.Internals.Catalog)
+                .Concat(info == null ? new PdfObject[0] : _document.Internals.GetClosure(info)).Distinct().ToList();
+            for (var i = 0; i < objects.Count; i++)
+                objects[i].Reference.ObjectID = new PdfObjectID(i + 1);
+            var table = new StringBuilder(string.Format("xref\n0 {0}\n0000000000 65535 f \n", objects.Count + 1));
             using (var file = new FileStream(path, FileMode.Create, FileAccess.Write))
             {
                 Write(file, string.Format("%PDF-{0}.{1}\n", _document.Version / 10, _document.Version % 10));
                 foreach (var obj in objects)
                 {
-                    offsets[PdfInternals.GetObjectNumber(obj)] = file.Position;
+                    table.AppendFormat("{0:D10} 00000 n \n", file.Position);
                     _document.Internals.WriteObject(file, obj);
                 }
-                var xref = file.Position;
-                var size = offsets.Keys.DefaultIfEmpty(0).Max() + 1;
-                var table = new StringBuilder(string.Format("xref\n0 {0}\n0000000000 65535 f \n", size));
-                for (var number = 1; number < size; number++)
-                    table.Append(offsets.TryGetValue(number, out var offset)
-                        ? string.Format("{0:D10} {1:D5} n \n", offset, PdfInternals.GenerationNumber(objects.First(o => PdfInternals.GetObjectNumber(o) == number)))
-                        : "0000000000 00000 f \n");
-                table.AppendFormat("trailer\n<</Size {0}/Root {1} {2} R>>\nstartxref\n{3}\n%%EOF\n", size,
-                    PdfInternals.GetObjectNumber(root), PdfInternals.GenerationNumber(root), xref);
+                table.AppendFormat("trailer\n<</Size {0}/Root 1 0 R{1}>>\nstartxref\n{2}\n%%EOF\n", objects.Count + 1,
+                    info == null ? "" : string.Format("/Info {0} 0 R", objects.IndexOf(info) + 1), file.Position);
                 Write(file, table.ToString());
             }
         }

@@ -53,22 +53,24 @@ namespace Security.Tests
 
     public static class Pdf
     {
-        /// <summary>A one-page PDF.</summary>
-        public static string Make(string text = "Hello")
+        /// <summary>A one-page PDF; with a title, its /Info dictionary is object 3, between the page objects.</summary>
+        public static string Make(string text = "Hello", string title = null)
         {
             var content = $"BT /F1 24 Tf 72 720 Td ({text}) Tj ET";
+            var page = title == null ? 3 : 4;
             var objects = new[]
             {
-                "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R >>",
+                "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{page} 0 R] /Count 1 >>",
+                $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents {page + 1} 0 R >>",
                 $"<< /Length {content.Length} >>\nstream\n{content}\nendstream"
-            };
+            }.ToList();
+            if (title != null) objects.Insert(2, $"<< /Title ({title}) >>");
             var pdf = new StringBuilder("%PDF-1.4\n");
             var offsets = objects.Select((o, i) => { var at = pdf.Length; pdf.Append($"{i + 1} 0 obj\n{o}\nendobj\n"); return at; }).ToList();
             var xref = pdf.Length;
-            pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+            pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
             offsets.ForEach(o => pdf.Append($"{o:D10} 00000 n \n"));
-            pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R {(title == null ? "" : "/Info 3 0 R ")}>>\nstartxref\n{xref}\n%%EOF\n");
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
             File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
             return path;

@@ -62,7 +62,7 @@ namespace Security.Tests
         public void SignedFileIsVerifiedOnOpenAndAChangeShows()
         {
             var key = Keys.Insert("rsa");
-            var signed = SignBehindTheCheck(Pdf.Make(), key);
+            var signed = SignBehindTheCheck(Pdf.Make(title: "Round trip"), key);
             var signer = new PdfSigner();
             Assert.Equal(Error.Ok, signer.Open(signed, null, null));
             var signature = signer.GetSignatures().Single();
@@ -76,6 +76,7 @@ namespace Security.Tests
             signer.Close();
 
             var bytes = File.ReadAllBytes(signed);
+            Assert.Contains("/Title(Round trip)", System.Text.Encoding.ASCII.GetString(bytes));
             var at = System.Text.Encoding.ASCII.GetString(bytes).IndexOf("Hello", StringComparison.Ordinal);
             bytes[at] = (byte)'J';
             File.WriteAllBytes(signed, bytes);
