@@ -381,6 +381,18 @@ namespace SynoVel
             return SetLastError(Error.Ok, DefaultEmtpy);
         }
 
+        // An upload sends what SaveToFile writes: the document with its signature stack.
+        void DumpSavedFile(Stream target)
+        {
+            var tempFile = Path.GetTempFileName();
+            _stack.WriteToFile(_doc, tempFile);
+            using (var saved = File.OpenRead(tempFile))
+            {
+                Utility.DumpStream(saved, target, 0);
+            }
+            File.Delete(tempFile);
+        }
+
         Error UploadFileByFtp(string url, string username, string password)
         {
             if (!IsOpened())
@@ -400,7 +412,7 @@ namespace SynoVel
                 }
                 using (var stream = req.GetRequestStream())
                 {
-                    Utility.DumpStream(_content, stream, 0);
+                    DumpSavedFile(stream);
                 }
                 req.GetResponse().Close();
 
@@ -430,7 +442,7 @@ namespace SynoVel
             {
                 var req = (HttpWebRequest)WebRequest.Create(url);
 
-                // The body is the raw PDF with no form encoding. For a multipart upload use Post.
+                // The body is the PDF as a file save writes it, with no form encoding. For a multipart upload use Post.
                 req.Method = "POST";
                 req.ContentType = "application/pdf";
                 if (username != null && password != null)
@@ -439,7 +451,7 @@ namespace SynoVel
                 }
                 using (var stream = req.GetRequestStream())
                 {
-                    Utility.DumpStream(_content, stream, 0);
+                    DumpSavedFile(stream);
                 }
                 req.GetResponse().Close();
 

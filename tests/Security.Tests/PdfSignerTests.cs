@@ -10,6 +10,16 @@ namespace Security.Tests
 {
     public class PdfSignerTests
     {
+        private static void ReadsOneValidSignature(byte[] pdf)
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllBytes(path, pdf);
+            var signer = new PdfSigner();
+            Assert.Equal(Error.Ok, signer.Open(path, null, null));
+            Assert.Equal(SignatureState.Valid, signer.GetSignatures().Single().Validation);
+            signer.Close();
+        }
+
         [Fact]
         public void OpensSavesExportsAndCloses()
         {
@@ -34,13 +44,15 @@ namespace Security.Tests
         [Fact]
         public void OpensFromHttpAndSavesAndPostsBack()
         {
-            using (var peer = new HttpPeer { Served = File.ReadAllBytes(Pdf.Make("Remote")) })
+            var key = Keys.Insert("rsa");
+            using (var peer = new HttpPeer { Served = File.ReadAllBytes(SigningTests.SignBehindTheCheck(Pdf.Make("Remote"), key)) })
             {
                 var signer = new PdfSigner();
                 Assert.Equal(Error.Ok, signer.Open(peer.Url + "doc.pdf", null, null));
                 Assert.Equal(Error.Ok, signer.Save(peer.Url + "upload", null, null));
                 Assert.Equal("application/pdf", peer.ReceivedContentType);
                 Assert.Contains("Remote", Encoding.ASCII.GetString(peer.Received));
+                ReadsOneValidSignature(peer.Received);
                 signer.HttpInit();
                 signer.AddPostString("docId", "42");
                 Assert.Equal(Error.Ok, signer.Post(peer.Url + "post", "file"));
@@ -55,13 +67,15 @@ namespace Security.Tests
         [Fact]
         public void OpensFromFtpAndSavesBack()
         {
-            using (var peer = new FtpPeer { Served = File.ReadAllBytes(Pdf.Make("FtpDoc")) })
+            var key = Keys.Insert("rsa");
+            using (var peer = new FtpPeer { Served = File.ReadAllBytes(SigningTests.SignBehindTheCheck(Pdf.Make("FtpDoc"), key)) })
             {
                 var signer = new PdfSigner();
                 Assert.Equal(Error.Ok, signer.Open(peer.Url, "user", "secret"));
                 Assert.Equal("user", peer.User);
                 Assert.Equal(Error.Ok, signer.Save(peer.Url, "user", "secret"));
                 Assert.Contains("FtpDoc", Encoding.ASCII.GetString(peer.Received));
+                ReadsOneValidSignature(peer.Received);
                 signer.Close();
             }
         }
