@@ -34,8 +34,7 @@ namespace SynoVel
             switch (type)
             {
                 case "valrelor+soft":
-                    var soft = new SoftCertificateProvider();
-                    return new SignatureProvider(soft, soft);
+                    return new SoftCertificateProvider();
 
                 default:
                     var types = type.Split('+');

@@ -51,7 +51,9 @@ namespace Security.Tests
             var key = Keys.Insert("rsa");
             var factory = new SignatureProviderFactory();
             Assert.IsType<SignatureProvider>(factory.CreateProvider("hnca+ukey"));
-            Assert.IsType<SignatureProvider>(factory.CreateProvider("valrelor+soft"));
+            var softProvider = factory.CreateProvider("valrelor+soft");
+            Dialogs.Answer(null, DialogResult.Cancel);
+            Assert.Equal(Error.Ok, softProvider.LoadAll());
             Assert.Throws<Exception>(() => factory.CreateProvider("hnca"));
             Assert.Null(new ProvidersFactory().CreateBitmapProvider("none"));
             Assert.Null(new ProvidersFactory().CreateDateTimeProvider("Tsa"));

@@ -15,7 +15,7 @@ namespace SynoVel.Providers
     /// under LocalApplicationData through LoadUserInfo. Signing cannot run until Certificate,
     /// Licence and StampImage have been set.
     /// </summary>
-    class SoftCertificateProvider : EnableError, ICertificateProvider, IBitmapProvider
+    class SoftCertificateProvider : EnableError, ICertificateProvider, IBitmapProvider, ISignatureProvider
     {
         /// <summary>
         /// Password that opens the PKCS#12 certificate stored in the .gxcf file.
