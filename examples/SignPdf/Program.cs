@@ -12,19 +12,20 @@ internal static class Program
             return 2;
         }
         var signer = new PdfSigner();
-        Report("Open", signer.Open(args[0], null, null), signer);
-        Report("LoadUkey", signer.LoadUkey(), signer);
-        Report("SingleSign", signer.SingleSign(1, 100, 100, 120, 120), signer);
-        Report("Save", signer.Save(args[0], null, null), signer);
+        var failed = Report("Open", signer.Open(args[0], null, null), signer);
+        failed |= Report("LoadUkey", signer.LoadUkey(), signer);
+        failed |= Report("SingleSign", signer.SingleSign(1, 100, 100, 120, 120), signer);
+        failed |= Report("Save", signer.Save(args[0], null, null), signer);
         foreach (var signature in signer.GetSignatures())
             Console.WriteLine("signature {0}: {1}, {2}", signature.Number, signature.Validation, signature.Certificate?.Subject);
         Console.WriteLine("{0} signature(s)", signer.SignatureCount);
         signer.Close();
-        return signer.LastError == Error.Ok ? 0 : 1;
+        return failed ? 1 : 0;
     }
 
-    private static void Report(string step, Error error, IPdfSigner signer)
+    private static bool Report(string step, Error error, IPdfSigner signer)
     {
         Console.WriteLine("{0}: {1} {2}", step, error, signer.LastErrorDetail);
+        return error != Error.Ok;
     }
 }
