@@ -14,15 +14,18 @@ namespace LocalWebSocketService
         private PinCodeForm()
         {
             Text = "请输入UKEY密码";
-            ClientSize = new Size(310, 75);
+            ClientSize = new Size(310, 100);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             TopMost = true;
             var ok = new Button { Text = "确定", Location = new Point(222, 34), DialogResult = DialogResult.OK };
+            var cancel = new Button { Text = "取消", Location = new Point(222, 65), DialogResult = DialogResult.Cancel };
             Controls.Add(new Label { Text = "UKEY密码：", Location = new Point(12, 12), AutoSize = true });
             Controls.Add(_pin);
             Controls.Add(ok);
+            Controls.Add(cancel);
             AcceptButton = ok;
+            CancelButton = cancel;
         }
 
         public static PinCodeForm GetInstance()
@@ -36,7 +39,11 @@ namespace LocalWebSocketService
         public string GetPinCode()
         {
             _pin.Text = string.Empty;
-            return ShowDialog() == DialogResult.OK ? _pin.Text : null;
+            var result = ShowDialog();
+            // Under Mono a dialog shown on this (non-UI) thread stays on the display after ShowDialog returns.
+            Hide();
+            Application.DoEvents();
+            return result == DialogResult.OK ? _pin.Text : null;
         }
     }
 }

@@ -83,6 +83,9 @@ namespace Security.Tests
         /// <summary>The caption of the last dialog answered.</summary>
         public static string LastCaption;
 
+        /// <summary>The text of the button pressed in it, null where none answered to the result.</summary>
+        public static string LastButton;
+
         public static void Answer(string text, DialogResult result = DialogResult.OK)
         {
             System.Threading.Timer timer = null;
@@ -98,6 +101,7 @@ namespace Security.Tests
                     if (box != null && text != null) box.Text = text;
                     var button = All(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == result)
                                  ?? (result == DialogResult.OK ? form.AcceptButton : form.CancelButton);
+                    LastButton = (button as Control)?.Text;
                     if (button != null) button.PerformClick();
                     else form.DialogResult = result;
                 }));

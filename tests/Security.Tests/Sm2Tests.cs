@@ -83,6 +83,7 @@ namespace Security.Tests
                 Assert.Equal("{\"result\":\"" + Keys.Pin + "\",\"error\":\"Ok\"}", Ask());
                 Dialogs.Answer(null, System.Windows.Forms.DialogResult.Cancel);
                 Assert.Equal("{\"error\":\"用户取消\"}", Ask());
+                Assert.Equal("取消", Dialogs.LastButton);
             }
             finally
             {
