@@ -154,10 +154,14 @@ static int copy_out(ASN1_STRING *v, unsigned char *out, int *len)
     return 1;
 }
 
-static void copy_text(ASN1_STRING *v, char *out)
+/* The DLL takes no lengths for GetSealInfo's text fields: its caller gives 32 bytes for the picture type and 64 for each
+ * other. A text that does not fit, with its terminating zero, is not written. */
+static int copy_text(ASN1_STRING *v, char *out, int size)
 {
+    if (v->length >= size) return 0;
     memcpy(out, v->data, v->length);
     out[v->length] = 0;
+    return 1;
 }
 
 int GetSealInfo(const unsigned char *seal, int seallen, unsigned char *makecer, int *makelen, unsigned char *usercer, int *userlen,
@@ -173,16 +177,14 @@ int GetSealInfo(const unsigned char *seal, int seallen, unsigned char *makecer, 
         *pich = (int)field_int(&s, F_H);
         *propType = (int)field_int(&s, F_PROP);
         *headerVersion = (int)field_int(&s, F_VER);
-        copy_text(field(&s, F_TYPE), pictype);
-        copy_text(field(&s, F_NAME), (char *)infoName);
-        copy_text(field(&s, F_ESID), esId);
-        copy_text(field(&s, F_HID), headerId);
-        copy_text(field(&s, F_HVID), headerVid);
-        copy_text(field(&s, F_START), start);
-        copy_text(field(&s, F_END), end);
-        copy_text(field(&s, F_CREATE), created);
-        if (!s.sig) *siglen = 0;
-        r = !s.sig || copy_out(s.sig, sig, siglen) ? 0 : -2;
+        r = -3;
+        if (copy_text(field(&s, F_TYPE), pictype, 32) && copy_text(field(&s, F_NAME), (char *)infoName, 64)
+            && copy_text(field(&s, F_ESID), esId, 64) && copy_text(field(&s, F_HID), headerId, 64)
+            && copy_text(field(&s, F_HVID), headerVid, 64) && copy_text(field(&s, F_START), start, 64)
+            && copy_text(field(&s, F_END), end, 64) && copy_text(field(&s, F_CREATE), created, 64)) {
+            if (!s.sig) *siglen = 0;
+            r = !s.sig || copy_out(s.sig, sig, siglen) ? 0 : -2;
+        }
     }
     parsed_free(&s);
     return r;
