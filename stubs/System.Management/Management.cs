@@ -100,8 +100,10 @@ namespace System.Management
                     string Field(string name) => info.FirstOrDefault(l => l.StartsWith(name))?.Split(':')[1].Trim();
                     var family = Field("cpu family"); var model = Field("model"); var stepping = Field("stepping");
                     if (family == null) return new ManagementObject[0];
+                    // A family over 15 is 0xF in bits 11:8 plus the extended family (family - 15) in bits 27:20.
                     var signature = (int.Parse(stepping ?? "0") & 0xF) | ((int.Parse(model) & 0xF) << 4) |
-                                    ((int.Parse(family) & 0xF) << 8) | ((int.Parse(model) >> 4) << 16);
+                                    (Math.Min(int.Parse(family), 0xF) << 8) | ((int.Parse(model) >> 4) << 16) |
+                                    (Math.Max(int.Parse(family) - 0xF, 0) << 20);
                     // CPUID leaf 1 EDX: the feature flags cpuinfo names, at their bit positions.
                     var flags = (Field("flags") ?? "").Split(' ');
                     var edx = EdxFlags.Select((f, bit) => flags.Contains(f) ? 1u << bit : 0u).Aggregate(0u, (a, b) => a | b);
