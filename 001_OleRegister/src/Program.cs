@@ -12,7 +12,7 @@ namespace OleRegister
             // ending the tool.
             try
             { MainWindow.Register(typeof(MainWindow)); MessageBox.Show("注册成功", "成功"); }
-            catch (Exception e) { MessageBox.Show("注册失败", e.ToString()); }
+            catch (Exception e) { MessageBox.Show(e.ToString(), "注册失败"); }
         }
     }
 }
