@@ -51,6 +51,7 @@ namespace LocalWebSocketService
             }
             catch (Exception)
             {
+                this.Send(ErrorCode.文件写入失败.ToString());
             }
         }
     }

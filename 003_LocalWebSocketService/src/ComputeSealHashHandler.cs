@@ -79,8 +79,8 @@ namespace LocalWebSocketService
                         var bm = (Bitmap)Bitmap.FromStream(ms);
                         picWidth = (int)Math.Round(bm.Width / bm.HorizontalResolution * 25.4);
                         picHeight = (int)Math.Round(bm.Height / bm.VerticalResolution * 25.4);
-                        bm = ToolClass.MakeTransparent(bm);                        
-                        bm.Save(newMs, ImageFormat.Png);
+                        using (var decoded = bm) bm = ToolClass.MakeTransparent(decoded);
+                        using (bm) bm.Save(newMs, ImageFormat.Png);
                         picBytes = newMs.ToArray();
                     }
                 }

@@ -32,7 +32,7 @@ namespace LocalWebSocketService
                 return;
             }
          
-            var Cert = SealAndCertDic.GetSealAndCert(input.CertID.ToUpper().Trim());
+            var Cert = SealAndCertDic.GetSealAndCert((input.CertID ?? "").ToUpper().Trim());
             if (Cert == null)
             {
                 this.Send(JsonConvert.SerializeObject(new d<string>(string.Format("{0}", ErrorCode.获取UKEY证书错误))));
@@ -45,7 +45,7 @@ namespace LocalWebSocketService
             {
                 hashValue = SMToolClass.GetSM3(data, obj.GetEncoded());
             }
-            else if (obj.SigAlgName?.ToUpper()?.Contains("RSA") == true)
+            else if (obj.SigAlgName?.ToUpper()?.Contains("RSA") == true && DigestUtilities.GetObjectIdentifier(obj.SigAlgName.ToUpper().Replace("RSA","").Replace("WITH","")) != null)
             {
                 IDigest digest = DigestUtilities.GetDigest(obj.SigAlgName.ToUpper().Replace("RSA","").Replace("WITH",""));
                 digest.BlockUpdate(data, 0, data.Length);

@@ -48,7 +48,7 @@ namespace LocalWebSocketService
                 }
             }
 
-            var wssv = new WebSocketServer(2012);
+            var wssv = new WebSocketServer(IPAddress.Loopback, 2012);
             wssv.AddWebSocketService<CertInfoHandler>("/CertInfo");
             wssv.AddWebSocketService<SealAndCertBase64Handler>("/SealAndCertBase64");
             wssv.AddWebSocketService<SignDataHandler>("/SignData");

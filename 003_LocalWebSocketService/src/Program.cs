@@ -271,8 +271,7 @@ namespace LocalWebSocketService
                 }
                 else if (cert2.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
                 {
-                    var sm3Obj = System.Security.Cryptography.SHA256.Create();
-                    hashBytes = sm3Obj.ComputeHash(Encoding.UTF8.GetBytes(input.ConnectionId));
+                    hashBytes = SMToolClass.GetSM3(Encoding.UTF8.GetBytes(input.ConnectionId), cert.CertBytes);
                 }
 
                 var signdata = new byte[1024];

@@ -49,6 +49,11 @@ namespace LocalWebSocketService
                 }
                 buffer = buffer.Take(bufferLength).ToArray();
                 var esealInfo = DecodeESeal(buffer);
+                if (esealInfo == null)
+                {
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.文件读取失败.ToString())));
+                    return;
+                }
                 Send(JsonConvert.SerializeObject(new ReadESealResult<string, ESealInfo, string>(ErrorCode.Ok.ToString(), esealInfo, Convert.ToBase64String(buffer))));
             }
             catch (Exception ex)

@@ -82,7 +82,7 @@ namespace LocalWebSocketService
                 bool deviceChangeFlag = false;
                 signCertList.ForEach(c =>
                 {
-                    if (c.SerialNumber != null && !_sealAndCertDic.ContainsKey(c.SerialNumber.ToUpper()))
+                    if (c.SerialNumber != null && (!_sealAndCertDic.ContainsKey(c.SerialNumber.ToUpper()) || _sealAndCertDic[c.SerialNumber.ToUpper()].SealBytes == null))
                     {
 
                         if (GetSealBytesByCert(c.RawData, out byte[] sealBytes) != ErrorCode.Ok)
@@ -297,7 +297,9 @@ namespace LocalWebSocketService
                 {
                     using var imgStreamIn = new MemoryStream(sealBytes);
                     using var imgStreamOut = new MemoryStream();
-                    ToolClass.MakeTransparent(System.Drawing.Image.FromStream(imgStreamIn) as System.Drawing.Bitmap).Save(imgStreamOut, System.Drawing.Imaging.ImageFormat.Png);
+                    using var image = System.Drawing.Image.FromStream(imgStreamIn);
+                    using var transparent = ToolClass.MakeTransparent(image as System.Drawing.Bitmap);
+                    transparent.Save(imgStreamOut, System.Drawing.Imaging.ImageFormat.Png);
                     sealBytes = imgStreamOut.ToArray();
                    
                 }

@@ -73,6 +73,7 @@ namespace LocalWebSocketService {
             }
             catch (Exception ex) {
                 logger.Error(ex, "SignDataExHandler异常");
+                Send(JsonConvert.SerializeObject(new d<string>($"{ErrorCode.文件写入失败}{ex.Message}")));
             }
         }
     }

@@ -26,7 +26,7 @@ namespace LocalWebSocketService {
                 Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.文件写入失败.ToString())));
                 return;
             }
-            var sealAncCert = SealAndCertDic.GetSealAndCert(signInput.CertID.ToUpper().Trim());
+            var sealAncCert = SealAndCertDic.GetSealAndCert((signInput.CertID ?? "").ToUpper().Trim());
             if (sealAncCert == null) {
                 Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.获取UKEY证书错误.ToString())));
                 return;

@@ -163,6 +163,8 @@ namespace Security.Tests
             Assert.Equal("", (string)products["result"]);
             Assert.Equal(Convert.ToBase64String(_s.File("enc.der")), (string)_s.Call("/EncryptCertBase64", _s.EncCertId)["result"]);
             Assert.Equal("Ok", _s.Send("/Refresh", null));
+            using (var other = new TcpClient())
+                Assert.ThrowsAny<SocketException>(() => other.Connect("127.0.0.2", 2012));
         }
 
         [Fact]
@@ -211,6 +213,7 @@ namespace Security.Tests
             Assert.Contains("Ok", _s.Send("/ChangePin", JsonConvert.SerializeObject(new { CertID = id, OldPin = Keys.Pin, NewPin = "87654321" })));
             Assert.Equal("PIN码错误", _s.Send("/VerifyPin", JsonConvert.SerializeObject(new { CertID = id, Pin = Keys.Pin })));
             Assert.Contains("Ok", _s.Send("/ChangePin", JsonConvert.SerializeObject(new { CertID = id, OldPin = "87654321", NewPin = Keys.Pin })));
+            Assert.Equal("文件写入失败", _s.Send("/ChangePin", "{}"));
         }
 
         [Fact]
