@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Management;
 using System.Net;
@@ -96,9 +97,9 @@ namespace SynoVel
         protected bool Equals(HostInformation other)
         {
             return string.Equals(HostName, other.HostName) &&
-                   Equals(CpuIds, other.CpuIds) &&
+                   StructuralComparisons.StructuralEqualityComparer.Equals(CpuIds, other.CpuIds) &&
                    string.Equals(MainboardId, other.MainboardId) &&
-                   Equals(DiskIds, other.DiskIds);
+                   StructuralComparisons.StructuralEqualityComparer.Equals(DiskIds, other.DiskIds);
         }
 
         public override bool Equals(object obj)
@@ -119,9 +120,9 @@ namespace SynoVel
                 var hashCode = (HostName != null ? HostName.GetHashCode() : 0);
                 // 397 is an odd prime multiplier that spreads each field's hash before the XOR;
                 // unchecked lets the product wrap instead of throwing.
-                hashCode = (hashCode * 397) ^ (CpuIds != null ? CpuIds.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (CpuIds != null ? StructuralComparisons.StructuralEqualityComparer.GetHashCode(CpuIds) : 0);
                 hashCode = (hashCode * 397) ^ (MainboardId != null ? MainboardId.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (DiskIds != null ? DiskIds.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (DiskIds != null ? StructuralComparisons.StructuralEqualityComparer.GetHashCode(DiskIds) : 0);
                 return hashCode;
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -307,44 +308,7 @@ namespace SynoVel
         {
             if (Certificate.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
             {
-                int iRet = 0;
-
-                // 加载动态链接库函数
-                int iLoadRet = CardApi.GetDllHmodule();
-                if (iLoadRet != 0)
-                {
-                    return false;
-                }
-
-                StringBuilder Device = new StringBuilder(128);
-
-                iRet = CardApi.ListHW(Device);
-
-                IntPtr hDev = new IntPtr();
-                iRet = CardApi.ConnectDevAndBeginTransaction(Device, ref hDev);
-
-                byte[] re_cert = new byte[10 * 1024];
-                uint re_certlen = 10 * 1024;
-                StringBuilder keyId = new StringBuilder(MAX_SIGNATURE_LENTH);
-                iRet = (int)CardApi.ReadCertFromUKey(hDev, keyId, re_cert, ref re_certlen);
-
-                uint pincodeflag = 0;
-                iRet = (int)Gallera.Licence.CardApi.VerifyUserPincode(hDev, Ukey.lastUserPinCode, ref pincodeflag);
-
-                uint signatureresultLen = MAX_SIGNATURE_LENTH;
-                byte[] re_signResult = new byte[MAX_SIGNATURE_LENTH];
-                iRet = (int)CardApi.ComputeSM2Signature(hDev, keyId, hashByte, re_signResult, ref signatureresultLen);
-
-                CardApi.DisconnectDevAndRelease(hDev);
-
-                for (int i = 0; i < 64; i++)
-                {
-                    if (re_signResult[i] != SignatureBytes[i])
-                    {
-                        return false;
-                    }
-                }
-                return true;
+                return CardApi.VerifySM2SigWithSM3(SignatureBytes, hashByte, Certificate.RawData, Certificate.RawData.Length) == 1;
             }
             else
             {
@@ -406,6 +370,7 @@ namespace SynoVel
             ret = (int)CardApi.ReadCertFromUKey(hDev, keyid, Re_cert, ref Re_certlen);
             if (ret == 0)
             {
+                CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
             ret = (int)CardApi.VerifyUserPincode(hDev, Ukey.lastUserPinCode, ref pincodeflag);
@@ -416,6 +381,7 @@ namespace SynoVel
                 ret = CardApi.ComputeSM3(certificate.RawData, certificate.RawData.Length, bytes, bytes.Length, pbSignResult);
                 if (ret == -1)
                 {
+                    CardApi.DisconnectDevAndRelease(hDev);
                     return false;
                 }
                 ret = CardApi.ComputeSM2Signature(hDev, keyid, pbSignResult, keyId, ref nkeylen);
@@ -427,6 +393,7 @@ namespace SynoVel
             }
             if (ret == 0)
             {
+                CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
             SelfSignatureBytes = new byte[nkeylen];
@@ -482,12 +449,14 @@ namespace SynoVel
             ret = (int)CardApi.ReadCertFromUKey(hDev, gkeyId, Re_cert, ref Re_certlen);
             if (ret == 0)
             {
+                CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
 
             ret = (int)CardApi.VerifyUserPincode(hDev, Ukey.lastUserPinCode, ref pincodeflag);
             if (ret == 0)
             {
+                CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
 
@@ -501,6 +470,7 @@ namespace SynoVel
             }
             if (ret == 0)
             {
+                CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
             
@@ -615,7 +585,7 @@ namespace SynoVel
 
         protected bool Equals(PdfSignature other)
         {
-            return _dateTimeType == other._dateTimeType && _isCounterSignature.Equals(other._isCounterSignature) && Number == other.Number && IsLastVerified.Equals(other.IsLastVerified) && Equals(CertificateBytes, other.CertificateBytes) && Equals(SignatureBytes, other.SignatureBytes) && IsTimeFromInternet.Equals(other.IsTimeFromInternet) && SignTime.Equals(other.SignTime) && Equals(Stamp, other.Stamp) && Equals(UserInformation, other.UserInformation) && Equals(SelfSignatureBytes, other.SelfSignatureBytes) && Equals(HostInformation, other.HostInformation) && ParentSignatureNumber == other.ParentSignatureNumber && ValidationByParent == other.ValidationByParent && SelfValidationByParent == other.SelfValidationByParent && Equals(Timestamp, other.Timestamp) && Equals(OriginalDocHash, other.OriginalDocHash);
+            return _dateTimeType == other._dateTimeType && _isCounterSignature.Equals(other._isCounterSignature) && Number == other.Number && IsLastVerified.Equals(other.IsLastVerified) && StructuralComparisons.StructuralEqualityComparer.Equals(CertificateBytes, other.CertificateBytes) && StructuralComparisons.StructuralEqualityComparer.Equals(SignatureBytes, other.SignatureBytes) && IsTimeFromInternet.Equals(other.IsTimeFromInternet) && SignTime.Equals(other.SignTime) && Equals(Stamp, other.Stamp) && Equals(UserInformation, other.UserInformation) && StructuralComparisons.StructuralEqualityComparer.Equals(SelfSignatureBytes, other.SelfSignatureBytes) && Equals(HostInformation, other.HostInformation) && ParentSignatureNumber == other.ParentSignatureNumber && ValidationByParent == other.ValidationByParent && SelfValidationByParent == other.SelfValidationByParent && StructuralComparisons.StructuralEqualityComparer.Equals(Timestamp, other.Timestamp) && StructuralComparisons.StructuralEqualityComparer.Equals(OriginalDocHash, other.OriginalDocHash);
         }
 
         public override bool Equals(object obj)
@@ -634,19 +604,19 @@ namespace SynoVel
                 hashCode = (hashCode*397) ^ _isCounterSignature.GetHashCode();
                 hashCode = (hashCode*397) ^ Number;
                 hashCode = (hashCode*397) ^ IsLastVerified.GetHashCode();
-                hashCode = (hashCode*397) ^ (CertificateBytes != null ? CertificateBytes.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (SignatureBytes != null ? SignatureBytes.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (CertificateBytes != null ? StructuralComparisons.StructuralEqualityComparer.GetHashCode(CertificateBytes) : 0);
+                hashCode = (hashCode*397) ^ (SignatureBytes != null ? StructuralComparisons.StructuralEqualityComparer.GetHashCode(SignatureBytes) : 0);
                 hashCode = (hashCode*397) ^ IsTimeFromInternet.GetHashCode();
                 hashCode = (hashCode*397) ^ SignTime.GetHashCode();
                 hashCode = (hashCode*397) ^ (Stamp != null ? Stamp.GetHashCode() : 0);
                 hashCode = (hashCode*397) ^ (UserInformation != null ? UserInformation.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (SelfSignatureBytes != null ? SelfSignatureBytes.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (SelfSignatureBytes != null ? StructuralComparisons.StructuralEqualityComparer.GetHashCode(SelfSignatureBytes) : 0);
                 hashCode = (hashCode*397) ^ (HostInformation != null ? HostInformation.GetHashCode() : 0);
                 hashCode = (hashCode*397) ^ ParentSignatureNumber;
                 hashCode = (hashCode*397) ^ (int) ValidationByParent;
                 hashCode = (hashCode*397) ^ (int) SelfValidationByParent;
-                hashCode = (hashCode*397) ^ (Timestamp != null ? Timestamp.GetHashCode() : 0);
-                hashCode = (hashCode*397) ^ (OriginalDocHash != null ? OriginalDocHash.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (Timestamp != null ? StructuralComparisons.StructuralEqualityComparer.GetHashCode(Timestamp) : 0);
+                hashCode = (hashCode*397) ^ (OriginalDocHash != null ? StructuralComparisons.StructuralEqualityComparer.GetHashCode(OriginalDocHash) : 0);
                 return hashCode;
             }
         }

@@ -21,7 +21,7 @@ namespace SynoVel
 
         private readonly List<PdfSignature> _signatures = new List<PdfSignature>();
 
-        private Dictionary<int, bool> _signaturesDrawed;
+        private Dictionary<int, bool> _signaturesDrawed = new Dictionary<int, bool>();
 
         public IEnumerable<PdfSignature> Signatures
         {
@@ -346,7 +346,7 @@ namespace SynoVel
             InitSignaturesDrawedProperty(stack);
             var tempFile = Path.GetTempFileName();
             doc.Save(tempFile, SDFDoc.SaveOptions.e_compatibility);
-            contentStream = new FileStream(tempFile, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            contentStream = new FileStream(tempFile, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
         }
 
         private static bool TryParseSignatureDrawString(PdfSignatureStack stack, MemoryStream ms)

@@ -824,19 +824,28 @@ namespace SynoVel
             // posted as the form's file part.
             Error err = Save(tempFile, (string)null, (string)null);
             if (err != Error.Ok)
+            {
+                FileUtility.DeleteFile(tempFile);
                 return err;
+            }
             try
             {
-                HttpWebResponse resp = CreatePostHttpResponse(url, _postParams, filenameInPostForm, tempFile, "POST");
+                using (HttpWebResponse resp = CreatePostHttpResponse(url, _postParams, filenameInPostForm, tempFile, "POST"))
                 // The response body is only written to the console. Any HTTP response without a
                 // WebException counts as Ok.
-                StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8);
-                string text = sr.ReadToEnd();
-                Console.WriteLine(text);
+                using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                {
+                    string text = sr.ReadToEnd();
+                    Console.WriteLine(text);
+                }
             }
             catch (Exception ex)
             {
                 return SetLastError(Error.UpdateHttpFailed, ex.Message);
+            }
+            finally
+            {
+                FileUtility.DeleteFile(tempFile);
             }
             return SetLastError(Error.Ok, DefaultEmtpy);
         }
@@ -1136,12 +1145,14 @@ namespace SynoVel
         public Error SignExport(Stream newContent)
         {
             var fileName = string.Empty;
-            // _content and _tempFileName are replaced without disposing the previous ones. Close
-            // later deletes only the file named here.
+            // _content and _tempFileName are replaced; the previous content stream is disposed,
+            // which deletes its temporary file.
+            var previousContent = _content;
             _content = Utility.TempStream(newContent, ref fileName);
             // This hash is taken from newContent, but Sign recomputes _hashedBytes from _content
             // before pushing.
             _hashedBytes = PdfSignature.ComputeHash(newContent);            
+            previousContent?.Dispose();
             _tempFileName = fileName;
             return Sign(null);            
         }

@@ -254,7 +254,7 @@ namespace SynoVel
         {
             return Left.Equals(other.Left) && Bottom.Equals(other.Bottom) && Width.Equals(other.Width) &&
                    Height.Equals(other.Height) && PageNumber == other.PageNumber && Type == other.Type &&
-                   Equals(PageList, other.PageList);
+                   (Equals(PageList, other.PageList) || PageList != null && other.PageList != null && PageList.SequenceEqual(other.PageList));
         }
 
         public override bool Equals(object obj)
@@ -275,7 +275,7 @@ namespace SynoVel
                 hashCode = (hashCode * 397) ^ Height.GetHashCode();
                 hashCode = (hashCode * 397) ^ PageNumber;
                 hashCode = (hashCode * 397) ^ (int)Type;
-                hashCode = (hashCode * 397) ^ (PageList != null ? PageList.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (PageList != null ? PageList.Aggregate(0, (h, p) => (h * 397) ^ p) : 0);
                 return hashCode;
             }
         }

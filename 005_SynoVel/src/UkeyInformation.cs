@@ -44,7 +44,7 @@ namespace SynoVel
         {
             try
             {
-                return action();
+                return _lastError = action();
             }
             catch (CaBitmapFetcher.CancelError)
             {
@@ -162,7 +162,7 @@ namespace SynoVel
             {
                 using (var ms = new MemoryStream())
                 {
-                    _bitmap.Save(ms, ImageFormat.MemoryBmp);
+                    _bitmap.Save(ms, ImageFormat.Png);
 
                     return ms.ToArray();
                 }

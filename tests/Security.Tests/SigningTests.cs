@@ -206,6 +206,7 @@ namespace Security.Tests
             var stack = PdfSignatureStack.FromStream(pdf, out int contentLength);
             Assert.Equal(length, contentLength);
             Assert.Equal(signature.SignatureBytes, stack.Signatures.Single().SignatureBytes);
+            Assert.Equal(signature.SignatureBytes, stack.Clone().Signatures.Single().SignatureBytes);
         }
     }
 }

@@ -31,7 +31,11 @@ namespace Security.Tests
             Assert.Equal(200, info.Bitmap.Width);
             Keys.Pull();
             Assert.False(new UkeyChecker().IsUkeyAvailable());
-            Assert.Equal(Error.ReadUkeyError, new UkeyInformation().LoadCertificate());
+            var pulled = new UkeyInformation();
+            Assert.Equal(Error.ReadUkeyError, pulled.LoadCertificate());
+            Environment.SetEnvironmentVariable("GX_UKEY_DIR", key);
+            Assert.Equal(Error.Ok, pulled.LoadCertificate());
+            Assert.Equal(Error.Ok, pulled.LastError);
         }
 
         [Fact]
@@ -43,6 +47,9 @@ namespace Security.Tests
             Assert.NotEmpty(host.CpuIds);
             Assert.Matches("^[0-9A-F]{16}$", host.CpuIds[0]);
             Assert.False(string.IsNullOrEmpty(host.MainboardId));
+            var again = new HostInformation();
+            again.LoadFromSystem();
+            Assert.True(host.Equals(again) && host.GetHashCode() == again.GetHashCode());
         }
 
         [Fact]
@@ -72,6 +79,11 @@ namespace Security.Tests
             var soft = factory.CreateCeritificateProvider("soft");
             Dialogs.Answer(null, DialogResult.Cancel);
             Assert.Equal(Error.Ok, soft.Load());
+            var notPkcs12 = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".gxcf");
+            File.WriteAllBytes(notPkcs12, BitConverter.GetBytes(4UL).Concat(new byte[12]).ToArray());
+            Dialogs.Answer(notPkcs12);
+            Assert.ThrowsAny<Exception>(() => soft.Load());
+            File.Open(notPkcs12, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             Assert.Null(soft.Licence);
             var ukey = factory.CreateCeritificateProvider("ukey");
             Assert.Equal(Error.ReadUkeyError, ukey.Load());
@@ -108,6 +120,11 @@ namespace Security.Tests
             Assert.Equal(Error.Ok, hand.Load(null));
             var drawn = hand.StampImage.ToBitmap();
             Assert.InRange(drawn.Width, 150, 260);
+            using (var band = new Bitmap(40, 40))
+            {
+                for (var y = 5; y < 35; y++) band.SetPixel(7, y, Color.Black);
+                Assert.Equal(new Size(1, 30), SynoVel.Helper.ImageUtility.CutEdge(band).Size);
+            }
         }
 
         private static void SendMouse(Control control, int message, int x, int y)
@@ -128,14 +145,16 @@ namespace Security.Tests
             Environment.SetEnvironmentVariable("GX_SEAL_DIR", folder);
             using (var dialog = new SelectBitmapDialog(new hncaSignServer.SignServer(), "0A1B"))
             {
+                string[] listed = null;
                 dialog.Shown += (s, e) => dialog.BeginInvoke((Action)(() =>
                 {
                     var list = dialog.Controls.Find("listBoxIds", true).OfType<ListBox>().Single();
-                    Assert.Equal(new[] { "0A1B", "S001" }, list.Items.Cast<string>());
-                    list.SelectedIndex = 1;
+                    listed = list.Items.Cast<string>().ToArray();
+                    list.SelectedIndex = 0;
                     dialog.Controls.OfType<Button>().First(b => b.Name == "buttonOk").PerformClick();
                 }));
                 Assert.True(dialog.ShowDialog() == DialogResult.OK, dialog.Exception?.ToString());
+                Assert.Equal(new[] { "S001" }, listed);
                 Assert.Equal(64, dialog.Bitmap.Width);
             }
         }

@@ -122,8 +122,8 @@ namespace SynoVel.Helper
                 }
             }
 
-            int resultWidth = maxX - minX;
-            int resultHeight = maxY - minY;
+            int resultWidth = maxX - minX + 1;
+            int resultHeight = maxY - minY + 1;
             // Returns null only when both sides are under 20 px. That includes a fully transparent
             // image, where max stays below min.
             if (resultWidth < 20 && resultHeight < 20)
@@ -176,7 +176,7 @@ namespace SynoVel.Helper
         /// </summary>
         public static Bitmap[] Cut(Image image, int imageCount, ImageCutConfigure configure)
         {
-            var originalBitmap = new Bitmap(image);
+            using var originalBitmap = new Bitmap(image);
             var bitmapArray = new Bitmap[imageCount];
             for (var index = 0; index < imageCount; index++)
             {

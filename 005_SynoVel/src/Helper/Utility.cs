@@ -10,8 +10,8 @@ namespace SynoVel.Helper
         public static Stream TempStream()
         {
             // GetTempFileName creates an empty file, so Truncate opens it without failing. The
-            // file is not deleted when the stream closes.
-            return new FileStream(System.IO.Path.GetTempFileName(), FileMode.Truncate, FileAccess.ReadWrite);
+            // file is deleted when the stream closes.
+            return new FileStream(System.IO.Path.GetTempFileName(), FileMode.Truncate, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
         }
 
         public static Stream TempStream(Stream s, long length = 0)
@@ -23,8 +23,8 @@ namespace SynoVel.Helper
         /// <summary>
         /// Copies the first length bytes of s into a new stream positioned at 0. A length of zero,
         /// a negative length or one past the end means the whole stream. The position of s is
-        /// restored afterwards. tempFileName is set only when a temp file is created, so the caller
-        /// can delete it.
+        /// restored afterwards. tempFileName is set only when a temp file is created; the file is
+        /// deleted when the stream closes.
         /// </summary>
         public static Stream TempStream(Stream s, ref string tempFileName, long length = 0)
         {
@@ -39,7 +39,7 @@ namespace SynoVel.Helper
             if (length > 0)
             {
                 tempFileName = Path.GetTempFileName();
-                var ts = new FileStream(tempFileName, FileMode.Create);
+                var ts = new FileStream(tempFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
                 var buffer = new byte[1024];
                 var remainLength = length;
                 int len;

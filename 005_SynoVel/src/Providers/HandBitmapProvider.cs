@@ -7,14 +7,26 @@ namespace SynoVel.Providers
     {
         public Error Load(IUserInformation userInformation)
         {
-            var form = new HandwriteForm ();
-            if (form.ShowDialog(ParentWindow) == DialogResult.OK)
+            HandwriteForm form;
+            try
             {
-                StampImage = new StampImage(ImageUtility.ToBitmapBytes(form.bitmap));
+                form = new HandwriteForm ();
             }
-            else
+            catch (System.Exception ex)
             {
-                return SetLastError(Error.OperationCanceled);
+                return SetLastError(Error.HandWriteFailed, ex);
+            }
+            using (form)
+            {
+                if (form.ShowDialog(ParentWindow) == DialogResult.OK)
+                {
+                    using (form.bitmap)
+                        StampImage = new StampImage(ImageUtility.ToBitmapBytes(form.bitmap));
+                }
+                else
+                {
+                    return SetLastError(Error.OperationCanceled);
+                }
             }
 
             return SetLastError(Error.Ok);

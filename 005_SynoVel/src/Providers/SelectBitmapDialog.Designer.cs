@@ -170,9 +170,7 @@ namespace SynoVel.Providers
 
             var strings = new List<string>();
 
-            // 第一个是序列号
-            strings.Add(parts[0].Trim());
-
+            // 第一个是序列号，不是图片ID，不列出
             for (var i = 1; i < parts.Length; i++)
             {
                 var s = parts[i];

@@ -46,7 +46,7 @@ namespace SynoVel.Providers
 
             if (openFileDialog.ShowDialog()==DialogResult.OK)
             {
-                var fs = File.OpenRead(openFileDialog.FileName);
+                using var fs = File.OpenRead(openFileDialog.FileName);
                 fs.Seek(0, SeekOrigin.Begin);
                 var buffer = new byte[8];
                 //读证书原文
@@ -228,7 +228,7 @@ namespace SynoVel.Providers
                 return Error.ReadSnConfigFailed;
             }
 
-            var sb = new StringBuilder();
+            var sb = new StringBuilder(len);
             ret = HNCA_handwrite_GetCertSN(sb, ref len);
             sn = sb.ToString();
             if (ret != 0)

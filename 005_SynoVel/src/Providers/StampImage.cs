@@ -34,8 +34,8 @@ namespace SynoVel.Providers
             if (Bytes == null)
                 return null;
 
-            using (var ms = new MemoryStream(Bytes))
-                return _bitmap = new Bitmap(ms);
+            // GDI+ reads the stream for as long as the bitmap lives, so it stays open.
+            return _bitmap = new Bitmap(new MemoryStream(Bytes));
         }
 
         public Image ToImage()
@@ -45,8 +45,7 @@ namespace SynoVel.Providers
             if (Bytes == null)
                 return null;
 
-            using (var ms = new MemoryStream(Bytes))
-                return _image = Image.FromStream(ms);
+            return _image = Image.FromStream(new MemoryStream(Bytes));
         }
     }
 }
