@@ -273,6 +273,11 @@ namespace LocalWebSocketService
                 {
                     hashBytes = SMToolClass.GetSM3(Encoding.UTF8.GetBytes(input.ConnectionId), cert.CertBytes);
                 }
+                else
+                {
+                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.不支持的算法.ToString() }));
+                    return;
+                }
 
                 var signdata = new byte[1024];
                 var signdataLen = signdata.Length;

@@ -581,7 +581,7 @@ namespace LocalWebSocketService
             byte[] pdf = File.ReadAllBytes(@"d:\1.pdf");
 
             byte[] encryptedKey = Convert.FromBase64String("8KcJ2YYzKD1zLxuT+dx1mg==");
-            AddRecipientInfosToEnvelopedData(certificates, pdf, encryptedKey);
+            AddRecipientInfosToEnvelopedData(certificates, CreateEnvelopedData(certificates, pdf), encryptedKey);
         }
     }
 }
