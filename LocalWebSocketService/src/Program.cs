@@ -1,331 +1,176 @@
 using System;
-using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
-using System.Text;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
-using Newtonsoft.Json;
-using WebSocketSharp;
+using System.Threading.Tasks;
 using WebSocketSharp.Server;
 
 namespace LocalWebSocketService
 {
-    internal class DecryptHandler : WebSocketBehavior
+    class Program
     {
-        protected override void OnMessage(MessageEventArgs e)
+        static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+        static readonly string CurrentDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+
+        #region 隐藏主窗口
+        [DllImport("User32.dll", EntryPoint = "FindWindow")]
+        public static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
+
+        [DllImport("User32.dll", EntryPoint = "ShowWindow")]
+        public static extern bool ShowWindow(IntPtr hWnd, int type);
+
+        [DllImport("User32.dll")]
+
+        public static extern int SetWindowPos(IntPtr hWnd, int hWndInsertAfter, int x, int y, int Width,
+                                                  int Height, int flags);
+
+        [DllImport("User32.dll")]
+        public static extern bool SetForegroundWindow(IntPtr hWnd);
+        #endregion
+        static void Main(string[] args)
         {
-            if (string.IsNullOrEmpty(e.Data))
+            logger.Info("ProcessCurrentDir:" + CurrentDir);
+            Console.Title = "LocalWebSocketService";
+            ShowWindow(FindWindow(null, "LocalWebSocketService"), 0);
+           
+            foreach (var item in Process.GetProcessesByName("LocalWebSocketService"))
             {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},无传入数据" }));
-                return;
-            }
-
-            DecryptInput input = null;
-            try
-            {
-                input = JsonConvert.DeserializeObject<DecryptInput>(e.Data);
-            }
-            catch (Exception ex)
-            {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},无法解析传入数据" }));
-                return;
-            }
-
-            try
-            {
-                var cert = SealAndCertDic.GetEncryptCert(input.CertID.ToUpper().Trim());
-                if (cert == null)
+                if (item.Id != Process.GetCurrentProcess().Id)
                 {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.获取UKEY证书错误.ToString() }));
-                    return;
+                    logger.Info($"Found Previous Process:{item.Id}");
+                    item.Kill();
+                    item.WaitForExit();
                 }
-                var inDataBase64 = Convert.FromBase64String(input.DataBase64);
-                var r = -1;
-                var outData = new byte[inDataBase64.Length];
-                var len = (uint)outData.Length;
+            }
 
-                lock (Ukey.Lock)
+            var wssv = new WebSocketServer(IPAddress.Loopback, 2012);
+            wssv.AddWebSocketService<CertInfoHandler>("/CertInfo");
+            wssv.AddWebSocketService<SealAndCertBase64Handler>("/SealAndCertBase64");
+            wssv.AddWebSocketService<SignDataHandler>("/SignData");
+            wssv.AddWebSocketService<SignDataExHandler>("/SignDataEx");
+            wssv.AddWebSocketService<ChangePinHandler>("/ChangePin");
+            wssv.AddWebSocketService<HashHandler>("/Hash");
+            wssv.AddWebSocketService<VerifyPinHandler>("/VerifyPin");
+            wssv.AddWebSocketService<SerialIdHandler>("/SerialId");
+            wssv.AddWebSocketService<ProductsHandler>("/Products");
+            wssv.AddWebSocketService<PromptPinHandler>("/PromptPin");
+
+            wssv.AddWebSocketService<AuthHandler>("/Auth");
+            wssv.AddWebSocketService<GeneratePicHandler>("/GeneratePic");
+            wssv.AddWebSocketService<WritePicHandler>("/WritePic");
+            wssv.AddWebSocketService<WriteAuthHandler>("/WriteAuth");
+            wssv.AddWebSocketService<WriteUkeyHandler>("/WriteUkey");
+            wssv.AddWebSocketService<ReadUkeyHandler>("/ReadUkey");
+            wssv.AddWebSocketService<EncryptCertBase64Handler>("/EncryptCertBase64");
+            wssv.AddWebSocketService<EncryptCertListHandler>("/EncryptCertList");
+            wssv.AddWebSocketService<VerifyEncryptPinHandler>("/VerifyEncryptPin");
+            wssv.AddWebSocketService<DecryptHandler>("/Decrypt");
+            wssv.AddWebSocketService<ComputeSealHashHandler>("/ComputeSealHash");
+            wssv.AddWebSocketService<ComputeSealHandler>("/ComputeSeal");
+            wssv.AddWebSocketService<GetSealInfoHandler>("/GetSealInfo");
+            wssv.AddWebSocketService<VerifySealDataHandler>("/VerifySealData");
+            wssv.AddWebSocketService<VerifySigHandler>("/VerifySig");
+
+            wssv.AddWebSocketService<RefreshHandler>("/Refresh");
+            wssv.AddWebSocketService<ImportSymKeyHandler>("/ImportSymKey");
+            wssv.AddWebSocketService<WriteESealHandler>("/WriteESeal");
+            wssv.AddWebSocketService<ReadESealHandler>("/ReadESeal");
+
+            wssv.Start();
+
+
+            bool.TryParse(ConfigurationManager.AppSettings["WithHCT"], out bool isWithHCT);
+            if (isWithHCT)
+            {
+                Task.Factory.StartNew(() =>
                 {
-                    Ukey.AutoReset.Set();
-                    r = Ukey.GX_Decrypt(cert, inDataBase64, (uint)inDataBase64.Length, input.StrPin, outData, ref len);
-                    Ukey.AutoReset.Set();
-                }
-                if (r != 0)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.解密失败.ToString() }));
-                    return;
-                }
-                outData = outData.Take((int)len).ToArray();
-                Send(JsonConvert.SerializeObject(new { result = Convert.ToBase64String(outData), error = ErrorCode.Ok.ToString() }));
-            }
-            catch (Exception ex)
-            {
-                Send(JsonConvert.SerializeObject(new { error = ErrorCode.Unknown.ToString() }));
-            }
-
-        }
-
-
-    }
-    class ProductsHandler : WebSocketBehavior
-    {
-        protected override void OnMessage(MessageEventArgs e)
-        {
-            if (string.IsNullOrEmpty(e.Data))
-            {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},无传入数据" }));
-                return;
-            }
-            var cert = SealAndCertDic.GetSealAndCert(e.Data.ToUpper().Trim());
-            if (cert == null)
-            {
-                Send(JsonConvert.SerializeObject(new { error = ErrorCode.获取UKEY证书错误.ToString() }));
-                return;
-            }
-            try
-            {
-                var result = -1;
-                var strBuiler = new StringBuilder(128);
-                lock (Ukey.Lock)
-                {
-                    Ukey.AutoReset.Set();
-                    result = Ukey.GX_GetProducts(cert.CertBytes, strBuiler);
-                    Ukey.AutoReset.Set();
-                }
-
-                if (result != 0)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},错误码:{result}" }));
-                    return;
-                }
-
-                Send(JsonConvert.SerializeObject(new { result = strBuiler.ToString(), error = $"{ErrorCode.Ok}" }));
-            }
-            catch (Exception ex)
-            {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},错误信息:{ex.Message}" }));
-            }
-        }
-
-    }
-
-    public class RegisterUkeyReturn
-    {
-        public string StandardKeyBase64 { get; set; }
-        public string KeyForHaitaiBase64 { get; set; }
-        public List<string> SupportedProducts { get; set; }
-    }
-
-    class EncryptCertBase64Handler : WebSocketBehavior
-    {
-        protected override void OnMessage(MessageEventArgs e)
-        {
-            if (string.IsNullOrEmpty(e.Data))
-            {
-                Send(JsonConvert.SerializeObject(new SealAndCertBase64 { error = ErrorCode.文件写入失败.ToString() }));
-                return;
-            }
-            var cert = SealAndCertDic.GetEncryptCert(e.Data.ToUpper().Trim());
-            if (cert == null)
-            {
-                Send(JsonConvert.SerializeObject(new SealAndCertBase64 { error = ErrorCode.获取UKEY证书错误.ToString() }));
-                return;
-            }
-            Send(JsonConvert.SerializeObject(new
-            {
-                error = ErrorCode.Ok.ToString(),
-                result = Convert.ToBase64String(cert)
-            }));
-        }
-    }
-
-    class SerialIdHandler : WebSocketBehavior
-    {
-        protected override void OnMessage(MessageEventArgs e)
-        {
-
-            if (string.IsNullOrEmpty(e.Data))
-            {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},无传入数据" }));
-                return;
-            }
-            var cert = SealAndCertDic.GetSealAndCert(e.Data.ToUpper().Trim());
-            if (cert == null)
-            {
-                Send(JsonConvert.SerializeObject(new { error = ErrorCode.获取UKEY证书错误.ToString() }));
-                return;
-            }
-            try
-            {
-                var result = -1;
-                var strBuiler = new StringBuilder(128);
-                lock (Ukey.Lock)
-                {
-                    Ukey.AutoReset.Set();
-                    result = Ukey.GX_GetUkeySerialID(cert.CertBytes, strBuiler);
-                    Ukey.AutoReset.Set();
-                }
-                if (result != 0)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},错误码:{result}" }));
-                    return;
-                }
-
-                Send(JsonConvert.SerializeObject(new { result = strBuiler.ToString(), error = $"{ErrorCode.Ok}" }));
-            }
-            catch (Exception ex)
-            {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},错误信息:{ex.Message}" }));
-                return;
-            }
-        }
-
-    }
-    class PromptPinHandler : WebSocketBehavior
-    {
-        protected override void OnMessage(MessageEventArgs e)
-        {
-            if (string.IsNullOrEmpty(e.Data))
-            {
-                Send(JsonConvert.SerializeObject(new { error = ErrorCode.文件写入失败.ToString() }));
-                return;
-            }
-            try
-            {
-                var cert = SealAndCertDic.GetSealAndCert(e.Data.ToUpper().Trim());
-                if (cert == null)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.获取UKEY证书错误.ToString() }));
-                    return;
-                }
-                string strPin;
-                while (true)
-                {
-                    strPin = PinCodeForm.GetInstance().GetPinCode();
-
-                    if (strPin == null)
+                    Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    s.Bind(new IPEndPoint(IPAddress.Loopback, 2013));
+                    while (true)
                     {
-                        Send(JsonConvert.SerializeObject(new { error = ErrorCode.用户取消.ToString() }));
-                        return;
+                        byte[] b = new byte[1024];
+
+                        if (s.Receive(b) > 0)
+                        {
+                            SealAndCertDic.Update();
+                        }
                     }
-                    var r = false;
-                    lock (Ukey.Lock)
+                });
+            }
+#region USB设备插拔事件监控
+
+            Task.Factory.StartNew(() =>
+            {
+                var usbWatcher = new USB();
+                SealAndCertDic.Update();
+                usbWatcher.AddUSBEventWatcher(
+                new System.Management.EventArrivedEventHandler((sender, eventArgs) =>
+                {
+
+                    if (!isWithHCT)
                     {
-                        Ukey.AutoReset.Set();
-                        r = Ukey.GX_VerifyUkey(cert.CertBytes, strPin);
-                        Ukey.AutoReset.Set();
+                        var devInfo = USB.WhoUSBControllerDevice(eventArgs);
+
+                        if (!devInfo.First().Dependent.StartsWith("USB")
+                            || (USB.UsbEventDictionary.ContainsKey(devInfo.First().Dependent) && DateTime.Now - USB.UsbEventDictionary[devInfo.First().Dependent] < TimeSpan.FromSeconds(0.2)))
+                        {
+                            return;
+                        }
+                        logger.Info("USB设备插入，设备ID：" + devInfo.First().Dependent+"，时间："+DateTime.Now.ToLongTimeString());
+                        USB.UsbEventDictionary[devInfo.First().Dependent] = DateTime.Now;
+
+                        SealAndCertDic.Update();
                     }
-                    if (r)
+                }),
+                new System.Management.EventArrivedEventHandler((sender, eventArgs) =>
+                {
+                    if (!isWithHCT)
                     {
-                        break;
+                        var devInfo = USB.WhoUSBControllerDevice(eventArgs);
+
+                        if (!devInfo.First().Dependent.StartsWith("USB") ||
+                        (USB.UsbEventDictionary.ContainsKey(devInfo.First().Dependent) && DateTime.Now - USB.UsbEventDictionary[devInfo.First().Dependent] < TimeSpan.FromSeconds(0.2)))
+                        {
+                            return;
+                        }
+                        logger.Info("USB设备拔出，设备ID：" + devInfo.First().Dependent + "，时间：" + DateTime.Now.ToLongTimeString());
+                        USB.UsbEventDictionary[devInfo.First().Dependent] = DateTime.Now;
+
+                        SealAndCertDic.Update();
                     }
-                    MessageBox.Show("Pin码错误,请重新输入");
-                }
-                Send(JsonConvert.SerializeObject(new { result = strPin, error = ErrorCode.Ok.ToString() }));
-            }
-            catch (Exception ex)
+                }), TimeSpan.FromSeconds(1));
+            });
+            #endregion
+
+#region 状态保持隐藏
+
+                 Task.Factory.StartNew(() =>
             {
-                Send(JsonConvert.SerializeObject(new { error = ErrorCode.文件写入失败.ToString() }));
-                return;
+                int tick = 180;
+                while (tick > 0)
+                {
+                    ShowWindow(FindWindow(null, "LocalWebSocketService"), 0);
+                    tick--;
+                    Thread.Sleep(1000);
+                }
+           });
+
+            #endregion
+
+            if (wssv.IsListening)
+            {
+                Console.WriteLine("Listening on port {0}, and providing WebSocket services:", wssv.Port);
+                foreach (var path in wssv.WebSocketServices.Paths)
+                    Console.WriteLine("- {0}", path);
             }
+
+            System.Threading.AutoResetEvent autoReset = new System.Threading.AutoResetEvent(false);
+            autoReset.WaitOne(-1);
         }
-    }
-
-
-
-    class AuthHandler : WebSocketBehavior
-    {
-        protected override void OnMessage(MessageEventArgs e)
-        {
-            if (string.IsNullOrEmpty(e.Data))
-            {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},无传入数据" }));
-                return;
-            }
-            AuthInput input = null;
-            try
-            {
-                input = JsonConvert.DeserializeObject<AuthInput>(e.Data);
-            }
-            catch (Exception ex)
-            {
-                Send(JsonConvert.SerializeObject(new { error = $"{ErrorCode.文件写入失败},无法解析传入数据" }));
-                return;
-            }
-
-            try
-            {
-                var cert = SealAndCertDic.GetSealAndCert(input.CertID.ToUpper().Trim());
-                if (cert == null)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.获取UKEY证书错误.ToString() }));
-                    return;
-                }
-                var cert2 = new System.Security.Cryptography.X509Certificates.X509Certificate2(cert.CertBytes);
-                byte[] hashBytes = null;
-
-                if (cert2.SignatureAlgorithm.FriendlyName?.ToUpper().Contains("RSA") ?? false)
-                {
-                    var sha1Obj = System.Security.Cryptography.SHA1.Create();
-                    hashBytes = sha1Obj.ComputeHash(Encoding.UTF8.GetBytes(input.ConnectionId));
-                }
-                else if (cert2.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
-                {
-                    hashBytes = SMToolClass.GetSM3(Encoding.UTF8.GetBytes(input.ConnectionId), cert.CertBytes);
-                }
-                else
-                {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.不支持的算法.ToString() }));
-                    return;
-                }
-
-                var signdata = new byte[1024];
-                var signdataLen = signdata.Length;
-
-                var result = 0;
-                lock (Ukey.Lock)
-                {
-                    Ukey.AutoReset.Set();
-                    result = Ukey.GX_Sign(cert.CertBytes, input.StrPin, hashBytes, hashBytes.Length, signdata, ref signdataLen);
-                    Ukey.AutoReset.Set();
-                }
-                if (result == 10017)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.PIN码错误.ToString() }));
-                    return;
-                }
-                if (result == 10019)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.Ukey未授权.ToString() }));
-                    return;
-                }
-                if (result != 0)
-                {
-                    Send(JsonConvert.SerializeObject(new { error = ErrorCode.签名失败.ToString() }));
-                    return;
-                }
-                signdata = signdata.Take(signdataLen).ToArray();
-                Send(JsonConvert.SerializeObject(new { result = Convert.ToBase64String(signdata), error = ErrorCode.Ok.ToString() }));
-                return;
-            }
-            catch (Exception ex)
-            {
-                Send(JsonConvert.SerializeObject(new { error = ErrorCode.Unknown.ToString() }));
-            }
-        }
-    }
-
-    class AuthInput
-    {
-        public string CertID { get; set; }
-        public string ConnectionId { get; set; }
-        public string StrPin { get; set; }
-    }
-
-    class DecryptInput
-    {
-        public string CertID { get; set; }
-        public string DataBase64 { get; set; }
-        public string StrPin { get; set; }
     }
 }
