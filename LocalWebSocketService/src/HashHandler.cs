@@ -15,7 +15,7 @@ namespace LocalWebSocketService
         {
             if (string.IsNullOrEmpty(e.Data))
             {
-                this.Send(JsonConvert.SerializeObject(new d<string>(string.Format("{0},输入信息为空",ErrorCode.文件写入失败))));
+                this.Send(JsonConvert.SerializeObject(new BaseResult<string>(string.Format("{0},输入信息为空",ErrorCode.文件写入失败))));
                 return;
 
             }
@@ -28,14 +28,14 @@ namespace LocalWebSocketService
             }
             catch (Exception)
             { 
-                this.Send(JsonConvert.SerializeObject(new d<string>(string.Format("{0},无法解析输入数据", ErrorCode.文件写入失败))));
+                this.Send(JsonConvert.SerializeObject(new BaseResult<string>(string.Format("{0},无法解析输入数据", ErrorCode.文件写入失败))));
                 return;
             }
          
             var Cert = SealAndCertDic.GetSealAndCert((input.CertID ?? "").ToUpper().Trim());
             if (Cert == null)
             {
-                this.Send(JsonConvert.SerializeObject(new d<string>(string.Format("{0}", ErrorCode.获取UKEY证书错误))));
+                this.Send(JsonConvert.SerializeObject(new BaseResult<string>(string.Format("{0}", ErrorCode.获取UKEY证书错误))));
                 return;
             }
             var parser = new X509CertificateParser();
@@ -54,11 +54,11 @@ namespace LocalWebSocketService
             }
             else
             {
-                this.Send(JsonConvert.SerializeObject(new d<string>(string.Format("{0}", ErrorCode.不支持的算法))));
+                this.Send(JsonConvert.SerializeObject(new BaseResult<string>(string.Format("{0}", ErrorCode.不支持的算法))));
                 return;
             }
            
-            this.Send(JsonConvert.SerializeObject(new t<string,string>(Convert.ToBase64String(hashValue), string.Format("{0}", ErrorCode.Ok))));
+            this.Send(JsonConvert.SerializeObject(new DataResult<string, string>(Convert.ToBase64String(hashValue), string.Format("{0}", ErrorCode.Ok))));
             return;
         }
     }

@@ -1,26 +1,13 @@
 namespace LocalWebSocketService
 {
     /// <summary>只有错误信息的返回</summary>
-    public class d<T>
-    {
-        public d(T error) { this.error = error; }
-        public T error { get; set; }
-    }
-
-    /// <summary>结果与错误信息</summary>
-    public class t<T1, T2>
-    {
-        public t(T1 result, T2 error) { this.result = result; this.error = error; }
-        public T1 result { get; set; }
-        public T2 error { get; set; }
-    }
-
     public class BaseResult<T>
     {
         public BaseResult(T error) { this.error = error; }
         public T error { get; set; }
     }
 
+    /// <summary>结果与错误信息</summary>
     public class DataResult<T1, T2>
     {
         public DataResult(T1 result, T2 error) { this.result = result; this.error = error; }

@@ -11,7 +11,7 @@ namespace LocalWebSocketService {
 
         protected override void OnMessage(MessageEventArgs e) {
             if (string.IsNullOrEmpty(e.Data)) {
-                Send(JsonConvert.SerializeObject(new d<string>($"{ErrorCode.文件写入失败},无传入数据")));
+                Send(JsonConvert.SerializeObject(new BaseResult<string>($"{ErrorCode.文件写入失败},无传入数据")));
                 return;
             }
 
@@ -20,14 +20,14 @@ namespace LocalWebSocketService {
                 signDataExInput = JsonConvert.DeserializeObject<SignDataExInput>(e.Data);
             }
             catch (Exception) {
-                Send(JsonConvert.SerializeObject(new d<string>($"{ErrorCode.文件写入失败},无法解析传入数据")));
+                Send(JsonConvert.SerializeObject(new BaseResult<string>($"{ErrorCode.文件写入失败},无法解析传入数据")));
                 return;
             }
 
             try {
                 var sealAncCert = SealAndCertDic.GetSealAndCert(signDataExInput.CertID.ToUpper().Trim());
                 if (sealAncCert == null) {
-                    Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.获取UKEY证书错误.ToString())));
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.获取UKEY证书错误.ToString())));
                     return;
                 }
 
@@ -51,15 +51,15 @@ namespace LocalWebSocketService {
                 }
 
                 if (iRet == 10017) {
-                    Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.PIN码错误.ToString())));
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.PIN码错误.ToString())));
                     return;
                 }
                 else if (iRet == 10019) {
-                    Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.Ukey未授权.ToString())));
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.Ukey未授权.ToString())));
                     return;
                 }
                 else if (iRet != 0) {
-                    Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.签名失败.ToString())));
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.签名失败.ToString())));
                     logger.Error($"签名失败,GX_Sign返回值：{iRet}");
                     return;
                 }
@@ -73,7 +73,7 @@ namespace LocalWebSocketService {
             }
             catch (Exception ex) {
                 logger.Error(ex, "SignDataExHandler异常");
-                Send(JsonConvert.SerializeObject(new d<string>($"{ErrorCode.文件写入失败}{ex.Message}")));
+                Send(JsonConvert.SerializeObject(new BaseResult<string>($"{ErrorCode.文件写入失败}{ex.Message}")));
             }
         }
     }

@@ -13,7 +13,7 @@ namespace LocalWebSocketService {
     class SignDataHandler : WebSocketBehavior {
         protected override void OnMessage(MessageEventArgs e) {
             if (string.IsNullOrEmpty(e.Data)) {
-                Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.文件写入失败.ToString())));
+                Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.文件写入失败.ToString())));
                 return;
             }
             SignDataInput signInput = null;
@@ -23,12 +23,12 @@ namespace LocalWebSocketService {
                 signdataHash = JsonConvert.DeserializeObject<SigndataHash>(signInput.SigndataHash);
             }
             catch (Exception) {
-                Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.文件写入失败.ToString())));
+                Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.文件写入失败.ToString())));
                 return;
             }
             var sealAncCert = SealAndCertDic.GetSealAndCert((signInput.CertID ?? "").ToUpper().Trim());
             if (sealAncCert == null) {
-                Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.获取UKEY证书错误.ToString())));
+                Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.获取UKEY证书错误.ToString())));
                 return;
             }
             try {
@@ -52,15 +52,15 @@ namespace LocalWebSocketService {
                 }
 
                 if (iRet == 10017) {
-                    Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.PIN码错误.ToString())));
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.PIN码错误.ToString())));
                     return;
                 }
                 else if (iRet == 10019) {
-                    Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.Ukey未授权.ToString())));
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.Ukey未授权.ToString())));
                     return;
                 }
                 else if (iRet != 0) {
-                    Send(JsonConvert.SerializeObject(new d<string>(ErrorCode.签名失败.ToString())));
+                    Send(JsonConvert.SerializeObject(new BaseResult<string>(ErrorCode.签名失败.ToString())));
                     return;
                 }
 
@@ -81,7 +81,7 @@ namespace LocalWebSocketService {
                 Send(JsonConvert.SerializeObject(signDataReturn));
             }
             catch (Exception ex) {
-                Send(JsonConvert.SerializeObject(new d<string>($"{ErrorCode.文件写入失败}{ex.Message}")));
+                Send(JsonConvert.SerializeObject(new BaseResult<string>($"{ErrorCode.文件写入失败}{ex.Message}")));
             }
         }
     }
