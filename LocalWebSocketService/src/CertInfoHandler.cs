@@ -12,24 +12,24 @@ namespace LocalWebSocketService
     {
         public CertInfoHandler()
         {
-            SealAndCertDic.OnSignDeviceChange += SealAndCertDicOnSignOnSignDeviceChange;
+            SealAndCertDic.OnSignDeviceChange += OnSignDeviceChange;
         }
         protected override void OnMessage(MessageEventArgs e)
         {
-            SealAndCertDicOnSignOnSignDeviceChange(null, null);
+            OnSignDeviceChange(null, null);
         }
 
         protected override void OnClose(CloseEventArgs e)
         {
-            SealAndCertDic.OnSignDeviceChange -= SealAndCertDicOnSignOnSignDeviceChange;
+            SealAndCertDic.OnSignDeviceChange -= OnSignDeviceChange;
         }
 
         protected override void OnError(ErrorEventArgs e)
         {
-            SealAndCertDic.OnSignDeviceChange -= SealAndCertDicOnSignOnSignDeviceChange;
+            SealAndCertDic.OnSignDeviceChange -= OnSignDeviceChange;
         }
 
-        private void SealAndCertDicOnSignOnSignDeviceChange(object sender, EventArgs eventArgs)
+        private void OnSignDeviceChange(object sender, EventArgs eventArgs)
         {
             var signCerts = SealAndCertDic.GetSignCertList();
             try

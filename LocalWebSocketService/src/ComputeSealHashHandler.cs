@@ -88,14 +88,14 @@ namespace LocalWebSocketService
                 var result = -1;
                 var hashOut = new byte[makerCertBytes.Length + userCertBytes.Length + picBytes.Length + 4096];
                 var hashOutLength = hashOut.Length;
-                var eobo = new byte[64];
-                uint lengthOfEobo = (uint)eobo.Length;
+                var digest = new byte[64];
+                uint lengthOfDigest = (uint)digest.Length;
                 
                 lock (Ukey.Lock)
                 {
                     Ukey.AutoReset.Set();
                     result = Ukey.GetSealHash(makerCertBytes, makerCertBytes.Length, userCertBytes, userCertBytes.Length,
-                        hashOut, ref hashOutLength, eobo, ref lengthOfEobo,
+                        hashOut, ref hashOutLength, digest, ref lengthOfDigest,
                         picBytes, picBytes.Length, picWidth, picHeight, "png",
                         computeSealHashInput.SealType, 1,
                         Encoding.UTF8.GetBytes(computeSealHashInput.SealName).Concat(new byte[1])
@@ -111,9 +111,9 @@ namespace LocalWebSocketService
                     return;
                 }
                 hashOut = hashOut.Take(hashOutLength).ToArray();
-                eobo = eobo.Take((int)lengthOfEobo).ToArray();
+                digest = digest.Take((int)lengthOfDigest).ToArray();
                 Send(JsonConvert.SerializeObject(new DataResult<string, string, string>(Convert.ToBase64String(hashOut),
-                    Convert.ToBase64String(eobo), ErrorCode.Ok.ToString())));
+                    Convert.ToBase64String(digest), ErrorCode.Ok.ToString())));
             }
             catch (Exception ex)
             {

@@ -92,12 +92,9 @@ namespace LocalWebSocketService
             // GetPublicKey returns the raw EC point 04||X||Y (65 bytes). Skipping the 0x04 prefix
             // leaves 64 bytes.
             publicKeyBytes = publicKeyBytes.Skip(1).Take(64).ToArray();
-            // The variable named publicKeyY holds the first 32 bytes, which is the X coordinate.
-            // The variable named publicKeyX holds the last 32 bytes, which is Y. They are passed
-            // in the order (X, Y) expected by the called overload.
-            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
-            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
-            return GetSM3(msg, publicKeyY, publicKeyX);
+            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
+            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
+            return GetSM3(msg, publicKeyX, publicKeyY);
         }
 
         /// <summary> 获取进行SM3运算后的摘要 </summary>
@@ -112,8 +109,7 @@ namespace LocalWebSocketService
             var sm3 = new SM3Digest();
             byte[] z = GetZ(ecPoint);
             sm3.BlockUpdate(z, 0, z.Length);
-            byte[] M = msg;
-            sm3.BlockUpdate(M, 0, M.Length);
+            sm3.BlockUpdate(msg, 0, msg.Length);
             var hash = new byte[32];
             sm3.DoFinal(hash, 0);
             return hash;
@@ -124,11 +120,11 @@ namespace LocalWebSocketService
         {
             byte[] publicKeyBytes = new X509Certificate2(certBytes).GetPublicKey();
             // Same layout as in GetSM3: after dropping 0x04, the first 32 bytes are X and the last
-            // 32 are Y. The call below passes them in that order.
+            // 32 are Y.
             publicKeyBytes = publicKeyBytes.Skip(1).Take(64).ToArray();
-            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
-            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
-            return Sm2Sign(msg, privateBytes, publicKeyY, publicKeyX);
+            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
+            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
+            return Sm2Sign(msg, privateBytes, publicKeyX, publicKeyY);
         }
 
         /// <summary> 签名 </summary>
@@ -140,17 +136,15 @@ namespace LocalWebSocketService
             var sm3 = new SM3Digest();
             byte[] z = GetZ(ecPoint);
             sm3.BlockUpdate(z, 0, z.Length);
-            byte[] M = msg;
-            sm3.BlockUpdate(M, 0, M.Length);
+            sm3.BlockUpdate(msg, 0, msg.Length);
             var hash = new byte[32];
             sm3.DoFinal(hash, 0);
             var e = new BigInteger(1, hash);
 
-            var k = (BigInteger)null;
-            var p = (ECPoint)null;
-            var r = (BigInteger)null;
-            var s = (BigInteger)null;
-            var dtemp = (BigInteger)null;
+            BigInteger k;
+            ECPoint p;
+            BigInteger r;
+            BigInteger s;
             var random = new SecureRandom();
 
             while (true)
@@ -160,7 +154,6 @@ namespace LocalWebSocketService
                 k = new BigInteger(ecc_n.BitLength, random);
                 if (k.SignValue == 0 || k.CompareTo(ecc_n) >= 0) continue;
                 p = ecc_point_g.Multiply(k).Normalize();
-                dtemp = d;
 
                 // r = (e + x1) mod n, where x1 is the affine x of k·G. Normalize is needed so that
                 // the affine coordinate is valid.
@@ -172,8 +165,8 @@ namespace LocalWebSocketService
                 if (r.Add(k).Equals(ecc_n)) continue;
 
                 // s = (1 + d)^-1 · (k - r·d) mod n. ModInverse throws if d + 1 ≡ 0 mod n.
-                var da_1 = dtemp.Add(BigInteger.One).ModInverse(ecc_n);
-                s = r.Multiply(dtemp);
+                var da_1 = d.Add(BigInteger.One).ModInverse(ecc_n);
+                s = r.Multiply(d);
                 s = k.Subtract(s).Mod(ecc_n);
                 s = da_1.Multiply(s).Mod(ecc_n);
 
@@ -215,25 +208,24 @@ namespace LocalWebSocketService
             // The certificate key is parsed the same way as in GetSM3. The first half of the 64
             // bytes is X and goes first.
             publicKeyBytes = publicKeyBytes.Skip(1).Take(64).ToArray();
-            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
-            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
-            return Verify(msg, signData, publicKeyY, publicKeyX);
+            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
+            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
+            return Verify(msg, signData, publicKeyX, publicKeyY);
         }
 
         /// <summary> 验签 </summary>
-        public static bool Verify(byte[] msg, byte[] signData, byte[] publicKeyX, byte[] publickKeyY)
+        public static bool Verify(byte[] msg, byte[] signData, byte[] publicKeyX, byte[] publicKeyY)
         {
-            var ecPoint = ecc_curve.ValidatePoint(new BigInteger(1, publicKeyX), new BigInteger(1, publickKeyY));
+            var ecPoint = ecc_curve.ValidatePoint(new BigInteger(1, publicKeyX), new BigInteger(1, publicKeyY));
 
             var sm3 = new SM3Digest();
             byte[] z = GetZ(ecPoint);
             sm3.BlockUpdate(z, 0, z.Length);
-            byte[] M = msg;
-            sm3.BlockUpdate(M, 0, M.Length);
+            sm3.BlockUpdate(msg, 0, msg.Length);
             var hash = new byte[32];
             sm3.DoFinal(hash, 0);
 
-            return VerifySM3(hash, signData, publicKeyX, publickKeyY);
+            return VerifySM3(hash, signData, publicKeyX, publicKeyY);
         }
 
         /// <summary> 验签 </summary>
@@ -254,15 +246,15 @@ namespace LocalWebSocketService
             // The certificate key is parsed the same way as in GetSM3. The first half of the 64
             // bytes is X and goes first.
             publicKeyBytes = publicKeyBytes.Skip(1).Take(64).ToArray();
-            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
-            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
-            return VerifySM3(sm3Bytes, signData, publicKeyY, publicKeyX);
+            byte[] publicKeyX = publicKeyBytes.Skip(publicKeyBytes.Length - 32 - 32).Take(32).ToArray();
+            byte[] publicKeyY = publicKeyBytes.Skip(publicKeyBytes.Length - 32).Take(32).ToArray();
+            return VerifySM3(sm3Bytes, signData, publicKeyX, publicKeyY);
         }
 
         /// <summary> 验签 </summary>
-        public static bool VerifySM3(byte[] sm3Bytes, byte[] signData, byte[] publicKeyX, byte[] publickKeyY)
+        public static bool VerifySM3(byte[] sm3Bytes, byte[] signData, byte[] publicKeyX, byte[] publicKeyY)
         {
-            var ecPoint = ecc_curve.ValidatePoint(new BigInteger(1, publicKeyX), new BigInteger(1, publickKeyY));
+            var ecPoint = ecc_curve.ValidatePoint(new BigInteger(1, publicKeyX), new BigInteger(1, publicKeyY));
 
             // A 128-byte signature is read as two 64-byte fields: bytes 32..63 become r and bytes
             // 96..127 become s. Only the low 32 bytes of each field are kept, so any leading bytes
@@ -329,9 +321,7 @@ namespace LocalWebSocketService
             sM2Cipher.Dofinal(hashbyte);
             // Output layout is C1 without its 0x04 prefix (64 bytes), then C3 (32 bytes), then C2.
             // The total length is 96 + data length.
-            byte[] result = c1.GetEncoded().Skip(1).Concat(hashbyte).Concat(source).ToArray();
-
-            return result;
+            return c1.GetEncoded().Skip(1).Concat(hashbyte).Concat(source).ToArray();
         }
 
         /// <summary> ECC方案的数据解密 </summary>
@@ -394,8 +384,7 @@ namespace LocalWebSocketService
             // The content is always encrypted with AES-128-CBC, whatever value is passed in
             // encryptionOid.
             var envelopedData = envelopedDataGenerator.GenerateSM2CmsEnvelopedData(content, CmsEnvelopedGenerator.Aes128Cbc);
-            byte[] b = envelopedData.GetEncoded();
-            return b;
+            return envelopedData.GetEncoded();
         }
 
         /// <summary> 解密数字信封 </summary>
@@ -534,11 +523,7 @@ namespace LocalWebSocketService
                 cipher.Init(false, cipherParameters);
                 var inputStream = new CmsProcessableInputStream(new CipherStream(new MemoryStream(encryptedContent), cipher, null)).GetInputStream();
                 var typedStream = new CmsTypedStream(inputStream);
-                var result = Streams.ReadAll(typedStream.ContentStream);
-
-
-
-                return result;
+                return Streams.ReadAll(typedStream.ContentStream);
             }
             catch (Exception)
             {
