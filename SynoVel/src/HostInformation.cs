@@ -33,10 +33,10 @@ namespace SynoVel
         {
             HostName = Dns.GetHostName();
 
-            var mycimobject = new ManagementClass("Win32_Processor");
+            var managementClass = new ManagementClass("Win32_Processor");
 
             List<string> cpuIds = new List<string>();
-            foreach (var obj in mycimobject.GetInstances())
+            foreach (var obj in managementClass.GetInstances())
             {
                 try
                 {
@@ -51,10 +51,10 @@ namespace SynoVel
 
             CpuIds = cpuIds.ToArray();
 
-            mycimobject = new ManagementClass("Win32_BaseBoard");
+            managementClass = new ManagementClass("Win32_BaseBoard");
             // Only the first baseboard counts; a null serial gives an empty string, and with no
             // instances MainboardId keeps its previous value.
-            foreach (var o in mycimobject.GetInstances())
+            foreach (var o in managementClass.GetInstances())
             {
                 try
                 {
@@ -68,10 +68,10 @@ namespace SynoVel
                 }
             }
 
-            mycimobject = new ManagementClass("Win32_PhysicalMedia");
+            managementClass = new ManagementClass("Win32_PhysicalMedia");
 
             var diskIds = new List<string>();
-            foreach (var obj in mycimobject.GetInstances())
+            foreach (var obj in managementClass.GetInstances())
             {
                 try
                 {

@@ -345,9 +345,9 @@ namespace SynoVel
             int ret = 0;
             byte[] Re_cert = new byte[10 * 1024];
             uint Re_certlen = 10 * 1024;
-            uint nkeylen = 1024;
-            byte[] keyId = new byte[MAX_SIGNATURE_LENTH];
+            uint signatureLength = 1024;
             byte[] pbSignResult = new byte[MAX_SIGNATURE_LENTH];
+            byte[] hash = new byte[MAX_SIGNATURE_LENTH];
             uint pincodeflag = 0;
 
             // 加载动态链接库函数
@@ -366,40 +366,40 @@ namespace SynoVel
                 return false;
             }
 
-            StringBuilder keyid = new StringBuilder(MAX_SIGNATURE_LENTH);
-            ret = (int)CardApi.ReadCertFromUKey(hDev, keyid, Re_cert, ref Re_certlen);
+            StringBuilder containerName = new StringBuilder(MAX_SIGNATURE_LENTH);
+            ret = CardApi.ReadCertFromUKey(hDev, containerName, Re_cert, ref Re_certlen);
             if (ret == 0)
             {
                 CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
-            ret = (int)CardApi.VerifyUserPincode(hDev, Ukey.lastUserPinCode, ref pincodeflag);
+            ret = CardApi.VerifyUserPincode(hDev, Ukey.lastUserPinCode, ref pincodeflag);
 
             if (certificate.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
             {
                 byte[] bytes = ToBytesWithoutSelfSignature();
-                ret = CardApi.ComputeSM3(certificate.RawData, certificate.RawData.Length, bytes, bytes.Length, pbSignResult);
+                ret = CardApi.ComputeSM3(certificate.RawData, certificate.RawData.Length, bytes, bytes.Length, hash);
                 if (ret == -1)
                 {
                     CardApi.DisconnectDevAndRelease(hDev);
                     return false;
                 }
-                ret = CardApi.ComputeSM2Signature(hDev, keyid, pbSignResult, keyId, ref nkeylen);
+                ret = CardApi.ComputeSM2Signature(hDev, containerName, hash, pbSignResult, ref signatureLength);
             }
             else
             {
-                pbSignResult = ComputeHash(ToBytesWithoutSelfSignature());
-                ret = CardApi.ComputeRSASignature(hDev, keyid, pbSignResult, keyId, ref nkeylen);
+                hash = ComputeHash(ToBytesWithoutSelfSignature());
+                ret = CardApi.ComputeRSASignature(hDev, containerName, hash, pbSignResult, ref signatureLength);
             }
             if (ret == 0)
             {
                 CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
-            SelfSignatureBytes = new byte[nkeylen];
-            for (int i = 0; i < nkeylen; i++)
+            SelfSignatureBytes = new byte[signatureLength];
+            for (int i = 0; i < signatureLength; i++)
             {
-                SelfSignatureBytes[i] = keyId[i];
+                SelfSignatureBytes[i] = pbSignResult[i];
             }
             ret = CardApi.DisconnectDevAndRelease(hDev);
             if (ret == 0)
@@ -423,8 +423,7 @@ namespace SynoVel
             int ret = 0;
             byte[] Re_cert = new byte[10 * 1024];
             uint Re_certlen = 10 * 1024;
-            uint nkeylen = 1024;
-            byte[] keyId = new byte[MAX_SIGNATURE_LENTH];
+            uint signatureLength = 1024;
             byte[] pbSignResult = new byte[MAX_SIGNATURE_LENTH];
             uint pincodeflag = 0;
 
@@ -445,15 +444,15 @@ namespace SynoVel
                 return false;
             }
 
-            StringBuilder gkeyId = new StringBuilder(MAX_SIGNATURE_LENTH);
-            ret = (int)CardApi.ReadCertFromUKey(hDev, gkeyId, Re_cert, ref Re_certlen);
+            StringBuilder containerName = new StringBuilder(MAX_SIGNATURE_LENTH);
+            ret = CardApi.ReadCertFromUKey(hDev, containerName, Re_cert, ref Re_certlen);
             if (ret == 0)
             {
                 CardApi.DisconnectDevAndRelease(hDev);
                 return false;
             }
 
-            ret = (int)CardApi.VerifyUserPincode(hDev, Ukey.lastUserPinCode, ref pincodeflag);
+            ret = CardApi.VerifyUserPincode(hDev, Ukey.lastUserPinCode, ref pincodeflag);
             if (ret == 0)
             {
                 CardApi.DisconnectDevAndRelease(hDev);
@@ -462,11 +461,11 @@ namespace SynoVel
 
             if (certificate.SignatureAlgorithm.Value == "1.2.156.10197.1.501")
             {
-                ret = CardApi.ComputeSM2Signature(hDev, gkeyId, hashBytes, pbSignResult, ref nkeylen);
+                ret = CardApi.ComputeSM2Signature(hDev, containerName, hashBytes, pbSignResult, ref signatureLength);
             }
             else
             {
-                ret = CardApi.ComputeRSASignature(hDev, gkeyId, hashBytes, pbSignResult, ref nkeylen);
+                ret = CardApi.ComputeRSASignature(hDev, containerName, hashBytes, pbSignResult, ref signatureLength);
             }
             if (ret == 0)
             {
@@ -474,8 +473,8 @@ namespace SynoVel
                 return false;
             }
             
-            SignatureBytes = new byte[nkeylen];
-            for (int i = 0; i < nkeylen; i++)
+            SignatureBytes = new byte[signatureLength];
+            for (int i = 0; i < signatureLength; i++)
             {
                 SignatureBytes[i] = pbSignResult[i];
             }

@@ -512,7 +512,6 @@ namespace SynoVel
                 }
                 var userInformation = (UserInformation)_signatureProvider.UserInformation;
                 var userInfo = userInformation.UserInfo;
-                pdftron.PDF.PDFDoc doc = this._doc;
                 var pdfStamp = (stamp == null ? null : ((Stamp)stamp).PdfStamp);
 
 
@@ -822,7 +821,7 @@ namespace SynoVel
             string tempFile = Path.GetTempFileName();
             // The document is saved to a new temporary file with no credentials, and that file is
             // posted as the form's file part.
-            Error err = Save(tempFile, (string)null, (string)null);
+            Error err = Save(tempFile, null, null);
             if (err != Error.Ok)
             {
                 FileUtility.DeleteFile(tempFile);
@@ -1117,9 +1116,9 @@ namespace SynoVel
         /// </summary>
         public bool HasUnexportedSignature()
         {
-            foreach (var signatureP in _stack.Signatures)
+            foreach (var signature in _stack.Signatures)
             {
-                if (signatureP.Type == SignatureType.NormalSignature && signatureP.Parent == null)
+                if (signature.Type == SignatureType.NormalSignature && signature.Parent == null)
                 {
                     return true;
                 }
