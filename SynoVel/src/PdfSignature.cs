@@ -345,7 +345,7 @@ namespace SynoVel
             int ret = 0;
             byte[] Re_cert = new byte[10 * 1024];
             uint Re_certlen = 10 * 1024;
-            uint signatureLength = 1024;
+            uint signatureLength = MAX_SIGNATURE_LENTH;
             byte[] pbSignResult = new byte[MAX_SIGNATURE_LENTH];
             byte[] hash = new byte[MAX_SIGNATURE_LENTH];
             uint pincodeflag = 0;
@@ -423,7 +423,7 @@ namespace SynoVel
             int ret = 0;
             byte[] Re_cert = new byte[10 * 1024];
             uint Re_certlen = 10 * 1024;
-            uint signatureLength = 1024;
+            uint signatureLength = MAX_SIGNATURE_LENTH;
             byte[] pbSignResult = new byte[MAX_SIGNATURE_LENTH];
             uint pincodeflag = 0;
 

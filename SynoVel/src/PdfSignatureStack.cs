@@ -199,23 +199,23 @@ namespace SynoVel
 
             stream.Seek(0, SeekOrigin.Begin);
             contentLength = (int)stream.Length;
-            var streamPosition = stream.Length - 20;
+            var streamPosition = stream.Length - PdfSignature.TailLength;
             if (streamPosition < 0)
             {
                 return;
             }
             stream.Position = streamPosition;
 
-            var lengthBytes = new byte[20];
+            var lengthBytes = new byte[PdfSignature.TailLength];
             while (stream.Read(lengthBytes, 0, lengthBytes.Length) == lengthBytes.Length)
             {
                 var length = PdfSignature.ParseTailBytes(lengthBytes);
-                if (length <= 0 || length + 20 > stream.Position)
+                if (length <= 0 || length + PdfSignature.TailLength > stream.Position)
                 {
                     break;
                 }
 
-                streamPosition = stream.Position - 20 - length;
+                streamPosition = stream.Position - PdfSignature.TailLength - length;
                 if (streamPosition < 0)
                 {
                     break;
@@ -229,13 +229,13 @@ namespace SynoVel
                     break;
                 }
                 Add(signature);
-                if (stream.Position < 20 + length)
+                if (stream.Position < PdfSignature.TailLength + length)
                 {
-                    contentLength = contentLength - (20 + length);
+                    contentLength = contentLength - (PdfSignature.TailLength + length);
                     break;
                 }
-                stream.Position = stream.Position - (20 + length);
-                contentLength = contentLength - (20 + length);
+                stream.Position = stream.Position - (PdfSignature.TailLength + length);
+                contentLength = contentLength - (PdfSignature.TailLength + length);
             }
 
 
