@@ -39,15 +39,15 @@ namespace LocalWebSocketService
                 return;
             }
             var parser = new X509CertificateParser();
-            X509Certificate obj = parser.ReadCertificate(Cert.CertBytes);
+            X509Certificate certificate = parser.ReadCertificate(Cert.CertBytes);
             byte[] hashValue ;
-            if (obj .SigAlgOid== "1.2.156.10197.1.501")
+            if (certificate.SigAlgOid == "1.2.156.10197.1.501")
             {
-                hashValue = SMToolClass.GetSM3(data, obj.GetEncoded());
+                hashValue = SMToolClass.GetSM3(data, certificate.GetEncoded());
             }
-            else if (obj.SigAlgName?.ToUpper()?.Contains("RSA") == true && DigestUtilities.GetObjectIdentifier(obj.SigAlgName.ToUpper().Replace("RSA","").Replace("WITH","")) != null)
+            else if (certificate.SigAlgName?.ToUpper()?.Contains("RSA") == true && DigestUtilities.GetObjectIdentifier(certificate.SigAlgName.ToUpper().Replace("RSA","").Replace("WITH","")) != null)
             {
-                IDigest digest = DigestUtilities.GetDigest(obj.SigAlgName.ToUpper().Replace("RSA","").Replace("WITH",""));
+                IDigest digest = DigestUtilities.GetDigest(certificate.SigAlgName.ToUpper().Replace("RSA","").Replace("WITH",""));
                 digest.BlockUpdate(data, 0, data.Length);
                 hashValue = new byte[digest.GetDigestSize()];
                 digest.DoFinal(hashValue, 0);

@@ -35,7 +35,7 @@ namespace SynoVel
                 // Copies only the bytes reported, so the image does not carry the unused tail of
                 // the buffer.
                 var stampImageBytes = new byte[picLength];
-                for (var index = 0; index < (long)picLength; index++)
+                for (var index = 0; index < picLength; index++)
                     stampImageBytes[index] = picBytes[index];
                 return new StampImage(stampImageBytes);
             }

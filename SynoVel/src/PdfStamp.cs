@@ -199,13 +199,13 @@ namespace SynoVel
             var right2 = left2 + width2;
             var top1 = bottom1 + height1;
             var top2 = bottom2 + height2;
-            if ((left1 > right2))
+            if (left1 > right2)
                 return false;
-            if ((left2 > right1))
+            if (left2 > right1)
                 return false;
-            if ((bottom1 > top2))
+            if (bottom1 > top2)
                 return false;
-            if ((bottom2 > top1))
+            if (bottom2 > top1)
                 return false;
             return true;
         }
