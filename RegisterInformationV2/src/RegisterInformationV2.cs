@@ -40,15 +40,13 @@ namespace RegisterInformationV2
                     throw new Exception("注册信息文件非法");
                 }
                 nodeEnumerator.MoveNext();
-                var xmlNode = nodeEnumerator.Current;
-                XmlElement rootNode = (XmlElement)xmlNode;
+                XmlElement rootNode = (XmlElement)nodeEnumerator.Current;
                 registeredProducts = new List<string>();
                 if (rootNode != null)
                 {
-                    XmlNodeList xl = rootNode.ChildNodes;
                     // Every child of "products" is cast to XmlElement, so comments or text between
                     // product entries make this cast throw.
-                    foreach (XmlElement item in xl)
+                    foreach (XmlElement item in rootNode.ChildNodes)
                     {
                         registeredProducts.Add(item.GetAttribute("name"));
                     }
@@ -61,8 +59,7 @@ namespace RegisterInformationV2
                     throw new Exception("注册信息文件非法");
                 }
                 nodeEnumerator.MoveNext();
-                var xmlNode = nodeEnumerator.Current;
-                XmlElement rootNode = (XmlElement)xmlNode;
+                XmlElement rootNode = (XmlElement)nodeEnumerator.Current;
                 // Parsing the serial number is deferred until the user record exists, but a
                 // missing "ukey" or "serialNumber" still fails here first.
                 serialNumber = ReadText(rootNode, "serialNumber");
@@ -74,8 +71,7 @@ namespace RegisterInformationV2
                     throw new Exception("注册信息文件非法");
                 }
                 nodeEnumerator.MoveNext();
-                var xmlNode = nodeEnumerator.Current;
-                XmlElement rootNode = (XmlElement)xmlNode;
+                XmlElement rootNode = (XmlElement)nodeEnumerator.Current;
                 RegisterInformationV2 ret = new RegisterInformationV2();
                 ret.UserID = ReadText(rootNode, "id");
                 ret.UserName = ReadText(rootNode, "name");
@@ -101,13 +97,10 @@ namespace RegisterInformationV2
             if (valueEnumerator != null)
             {
                 valueEnumerator.MoveNext();
-                var idNode = valueEnumerator.Current;
+                XmlElement idElement = (XmlElement)valueEnumerator.Current;
+                if (idElement != null)
                 {
-                    XmlElement idElement = (XmlElement)idNode;
-                    if (idElement != null)
-                    {
-                        return idElement.InnerText;
-                    }
+                    return idElement.InnerText;
                 }
             }
             throw new Exception(string.Format("读取'{0}'失败",name));
