@@ -99,7 +99,13 @@ namespace System.Management
                     var info = File.Exists("/proc/cpuinfo") ? File.ReadAllLines("/proc/cpuinfo") : new string[0];
                     string Field(string name) => info.FirstOrDefault(l => l.StartsWith(name))?.Split(':')[1].Trim();
                     var family = Field("cpu family"); var model = Field("model"); var stepping = Field("stepping");
-                    if (family == null) return new ManagementObject[0];
+                    if (family == null)
+                    {
+                        // ARM has no CPUID: its main ID register (MIDR) as cpuinfo spells it out stands for the signature.
+                        int Midr(string name, int shift) => Field(name) is string v ? Convert.ToInt32(v, v.StartsWith("0x") ? 16 : 10) << shift : 0;
+                        var midr = Midr("CPU implementer", 24) | Midr("CPU variant", 20) | Midr("CPU architecture", 16) | Midr("CPU part", 4) | Midr("CPU revision", 0);
+                        return midr == 0 ? new ManagementObject[0] : new[] { Object(("ProcessorId", string.Format("{0:X8}{1:X8}", 0, midr))) };
+                    }
                     // A family over 15 is 0xF in bits 11:8 plus the extended family (family - 15) in bits 27:20.
                     var signature = (int.Parse(stepping ?? "0") & 0xF) | ((int.Parse(model) & 0xF) << 4) |
                                     (Math.Min(int.Parse(family), 0xF) << 8) | ((int.Parse(model) >> 4) << 16) |
