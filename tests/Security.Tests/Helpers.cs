@@ -9,8 +9,25 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+// .NET Framework 4.8 lacks the attribute; the compiler only needs its name.
+namespace System.Runtime.CompilerServices
+{
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace Security.Tests
 {
+    internal static class Setup
+    {
+        /// <summary>
+        /// Mono's Control constructor installs a WindowsFormsSynchronizationContext on the thread that makes the control, and a pool
+        /// thread can keep it after the dialog test is over. An I/O completion of HttpWebRequest that ran on such a thread posted its
+        /// continuation to a message loop that no one runs, and the request timed out after 100 s. The product never uses the context.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void NoAutoInstalledContext() => WindowsFormsSynchronizationContext.AutoInstall = false;
+    }
+
     /// <summary>Keys made by stubs/ukey/make-key.sh, and the one now inserted (GX_UKEY_DIR).</summary>
     public static class Keys
     {
