@@ -28,7 +28,6 @@ namespace Security.Tests
                 {
                     HttpListenerContext c;
                     try { c = _listener.GetContext(); } catch (Exception) { return; }
-                    c.Response.KeepAlive = false;
                     if (c.Request.HttpMethod == "GET")
                     {
                         c.Response.ContentLength64 = Served.Length;
